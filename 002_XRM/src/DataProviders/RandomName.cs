@@ -1,0 +1,161 @@
+using Caliburn.Micro;
+using PluginContract;
+using System;
+
+using System.Text;
+using Microsoft.Xrm.Sdk;
+using DataProvider.Configuration;
+using Services.Interfaces;
+using PluginContract;
+using Newtonsoft.Json;
+using System.Linq;
+using Microsoft.Xrm.Tooling.Connector;
+using Microsoft.Xrm.Sdk.Query;
+using Microsoft.Xrm.Sdk.Metadata;
+using System.ComponentModel.Composition.Hosting;
+using System.ComponentModel.Composition;
+using System.Dynamic;
+using Newtonsoft.Json.Converters;
+using System.Windows;
+
+namespace DataProvider
+{
+    [DataProviderMetadataAttribute(typeof(IDataProviderMetadata), "Random Person", "Use this data provider for the following fields: Gender, Firstname, Lastname, Email", new AttributeTypeCode[] { AttributeTypeCode.String, AttributeTypeCode.Picklist })]
+    [InheritedExport]
+    [PartCreationPolicy(CreationPolicy.NonShared)]
+    public class RandomName : Base, IDataProvider, IEquatable<RandomName>, IUIConfiguration
+    {
+        [ImportingConstructor]
+        public RandomName(CompositionContainer compositionContainer, ICrmRepository crmRepository)
+        {
+            this.CompositionContainer = compositionContainer;
+            this.CrmRepository = crmRepository;
+        }
+        private CompositionContainer CompositionContainer { get; set; }
+        private ICrmRepository CrmRepository { get; set; }
+        private  Random random = new Random();
+        private RandomNameConfigurationViewModel viewModel;
+        private bool initialized = false;
+        public static  string RemoveSpecialCharacters(string str)
+        {
+            // Create  a new StringBuilder.
+            StringBuilder sb = new StringBuilder();
+            // Append only the allowed characters.
+            foreach (char c in str)
+            {
+                if ((c >= '0' && c <= '9') || (c >= 'A' && c <= 'Z') || (c >= 'a' && c <= 'z') || c == '.' || c == '_')
+                {
+                    sb.Append(c);
+                }
+            }
+            return sb.ToString();
+        }
+        public bool Equals(RandomName other)
+        {
+            if (other == null)
+                return false;
+            return (this.GetType().Equals(other.GetType()));
+        }
+
+        public static class RandomEnum
+        {
+            private static Random _Random = new Random(Environment.TickCount);
+
+            /// <summary>
+            ///   Returns a random value.
+            /// </summary>
+            public static T Of<T>()
+            {
+                // Ensure T is an enum type
+                if (!typeof(T).IsEnum)
+                    throw new InvalidOperationException("Must use Enum type");
+
+                var values = Enum.GetValues(typeof(T));
+
+                return (T)values.GetValue(_Random.Next(values.Length));
+            }
+        }
+        #region IUIConfiguration
+        public RandomNameConfigurationViewModel ViewModel
+        {
+            get
+            {
+                if (viewModel == null)
+                {
+                    viewModel = CompositionContainer.GetExportedValue<RandomNameConfigurationViewModel>();
+                }
+                return viewModel;
+            }
+
+            set
+            {
+                viewModel = value;
+            }
+        }
+        public void InitConfigData(string configuration)
+        {
+            if (!initialized && configuration != null && configuration != string.Empty)
+            {
+                var converter = new ExpandoObjectConverter();
+                dynamic configurationObj = JsonConvert.DeserializeObject<ExpandoObject>(configuration, converter);
+
+                string names = configurationObj.FemaleNames as string;
+                ViewModel.FemaleNames = names;
+
+                string maleNames = configurationObj.MaleNames as string;
+                ViewModel.MaleNames = maleNames;
+
+                string lastNames = configurationObj.LastNames as string;
+                ViewModel.LastNames = lastNames;
+
+                string domain = configurationObj.Domain as string;
+                ViewModel.Domain = domain;
+                this.initialized = true;
+            }
+        }
+
+        public string GetConfigData()
+        {
+            try
+            {
+                var typedConfigData = new
+                {
+                    ViewModel.FemaleNames, ViewModel.MaleNames, ViewModel.LastNames, ViewModel.Domain
+                };
+                string json = JsonConvert.SerializeObject(typedConfigData);
+                return json;
+            }
+            catch (Exception)
+            {
+                return String.Empty;
+            }
+        }
+        #region UIProperty
+        UIElement content;
+        public UIElement Content
+        {
+            get
+            {
+                if (content == null)
+                {
+                    // Bind VM to View
+                    var view = new RandomNameConfigurationView();
+                    ViewModelBinder.Bind(this.ViewModel, view, null);
+
+                    // Every time the View is switched, the control should be reactivated
+                    // We might not need the IActivate in case of this sample
+                    var activator = this.ViewModel as IActivate;
+                    if (activator != null) 
+                    {
+                        activator.Activate(); 
+                    }
+
+                    content = view;
+                }
+                return content;
+            }
+        }
+        #endregion
+        #endregion
+    }
+}

@@ -1,0 +1,176 @@
+using Caliburn.Micro;
+using PluginContract;
+using System;
+using System.Collections.Generic;
+using System.ComponentModel.Composition;
+using System.Linq;
+using System.Threading.Tasks;
+
+namespace DataProvider.Configuration
+{
+    [Export(typeof(RandomAccountConfigurationViewModel))]
+    [PartCreationPolicy(CreationPolicy.NonShared)]
+    public class RandomAccountConfigurationViewModel : PropertyChangedBase
+    {
+        Random random = new Random();
+
+
+        private string sibFirst;
+        private string sibSecond;
+        private string sibThird;
+        private string sibLast;
+
+        private BindableCollection<string> samples;
+
+
+
+        private string[] split1;
+        private string[] split2;
+        private string[] split3;
+        private string[] split4;
+
+        [ImportingConstructor]
+        public RandomAccountConfigurationViewModel()
+        {
+
+            Samples = new BindableCollection<string>();
+            UpdateSamples();
+        }
+
+        public string SibFirst
+        {
+            get { return sibFirst; }
+            set
+            {
+                sibFirst = value;
+                NotifyOfPropertyChange(() => SibFirst);
+                UpdateSamples();
+            }
+        }
+
+        public string SibSecond
+        {
+            get { return sibSecond; }
+            set
+            {
+                sibSecond = value;
+                NotifyOfPropertyChange(() => SibSecond);
+                UpdateSamples();
+            }
+        }
+
+        public string SibThird
+        {
+            get { return sibThird; }
+            set
+            {
+                sibThird = value;
+                NotifyOfPropertyChange(() => SibThird);
+                UpdateSamples();
+            }
+        }
+
+        public string SibLast
+        {
+            get { return sibLast; }
+            set
+            {
+                sibLast = value;
+                NotifyOfPropertyChange(() => SibLast);
+                UpdateSamples();
+            }
+        }
+
+        public BindableCollection<string> Samples
+        {
+            get { return samples; }
+            set
+            {
+                samples = value;
+            }
+        }
+
+        public async void UpdateSamples()
+        {
+            await Task.Run(() =>
+            {
+                updateSamples();
+            });
+        }
+
+
+
+        private void updateSamples()
+        {
+
+            if (SibFirst != null)
+            {
+                split1 = SibFirst.Replace(Environment.NewLine, ",").Replace(";", ",").Split(',');
+            }
+            if (SibSecond != null)
+            {
+                split2 = SibSecond.Replace(Environment.NewLine, ",").Replace(";", ",").Split(',');
+            }
+            if (SibThird != null)
+            {
+                split3 = SibThird.Replace(Environment.NewLine, ",").Replace(";", ",").Split(',');
+            }
+            if (SibLast != null)
+            {
+                split4 = SibLast.Replace(Environment.NewLine, ",").Replace(";", ",").Split(',');
+            }
+            Samples.Clear();
+            Samples.AddRange(GetRandomAccounts(30));
+
+        }
+
+
+        public List<String> GetRandomAccounts(int numberofAccounts)
+        {
+            List<String> accounts = new List<string>();
+
+            for (int i = 0; i < numberofAccounts; i++)
+            {
+                accounts.Add(GetAccountName());
+            }
+
+            return accounts.OrderBy(o => o).ToList();
+        }
+
+        public String GetAccountName()
+        {
+            var part1 = "";
+            var part2 = "";
+            var part3 = "";
+            var part4 = "";
+
+
+
+
+            if (split1 != null)
+            {
+                part1 = split1[random.Next(split1.Length)];
+            }
+
+            if (split2 != null)
+            {
+                part2 = split2[random.Next(split2.Length)];
+            }
+
+            if (split3 != null)
+            {
+                part3 = split3[random.Next(split3.Length)];
+            }
+
+            if (split4 != null)
+            {
+                part4 = split4[random.Next(split4.Length)];
+            }
+
+
+
+
+            return String.Format("{0}{1}{2} {3}", part1, part2, part3, part4);
+        }
+    }
+}

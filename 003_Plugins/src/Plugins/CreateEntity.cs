@@ -1,0 +1,289 @@
+using System.Collections.Generic;
+using System.ComponentModel.Composition;
+using System.ComponentModel.Composition.Hosting;
+using System.Dynamic;
+using System.Linq;
+using System.Text;
+using System.Threading.Tasks;
+using Microsoft.Xrm.Sdk;
+using Plugins.Views;
+using Plugins.ViewModel;
+using Services;
+using Services.Interfaces;
+using PluginContract;
+using Microsoft.Xrm.Sdk.Metadata;
+using System;
+using CsvHelper;
+using Caliburn.Micro;
+using System.ServiceModel;
+using Microsoft.Xrm.Tooling.Connector;
+using Newtonsoft.Json.Converters;
+using Newtonsoft.Json;
+using System.Windows;
+using AttributeTypeCode = Microsoft.Xrm.Sdk.Metadata.AttributeTypeCode;
+using AvailableAttributeTypeCodes = Microsoft.Xrm.Sdk.Metadata.AttributeTypeCode;
+
+namespace Plugins
+{
+    [PluginMetadata(
+        typeof(CreateEntity),
+        "Create or Update CRM records",
+        "This is a generic plugin to create or Update records for any entity")]
+    [InheritedExport]
+    [PartCreationPolicy(CreationPolicy.NonShared)]
+    public class CreateEntity : BasePlugin<CreateEntityPluginViewModel, CreateEntityPluginView>, PluginContract.IPlugin
+    {
+        #region Constructor
+
+        [ImportingConstructor]
+        public CreateEntity(CompositionContainer compositionContainer, ICrmRepository crmRepository,
+            IUILogger UILogger)
+        {
+            CompositionContainer = compositionContainer;
+            CrmRepository = crmRepository;
+            MinIterations = 1;
+            MaxIterations = 1;
+            this.UILogger = UILogger;
+        }
+
+        #endregion Constructor
+
+        #region Methods
+
+        #region Configuration
+
+        /// <summary>
+        ///     Json string for serializing the configuration
+        /// </summary>
+        public string Configuration
+        {
+            get
+            {
+                try
+                {
+                    return JsonConvert.SerializeObject(new
+                    {
+                        EntityName = ViewModel.SelectedEntityMetaDataName.LogicalName,
+                        UpdateEntity = ViewModel.UpdateEntity,
+                        CRMAttributeConfigLines = ViewModel.CRMAttributeConfigLines
+                            .Select(item => new
+                            {
+                                Attribute = item.SelectedAttribute.LogicalName,
+                                DataProvider = item.SelectedDataProvider.GetType(),
+                                Configuration = Convert.ToBase64String(Encoding.UTF8.GetBytes(item.Configuration ?? string.Empty))
+                            })
+                    });
+                }
+                catch (Exception)
+                {
+                    return string.Empty;
+                }
+            }
+        }
+
+        /// <summary>
+        ///     Initialize the configuration
+        /// </summary>
+        #endregion Configuration
+        public void InitConfiguration(string configuration)
+        {
+            ViewModel.SetIPlugin(() => this);
+            if (configuration != string.Empty)
+            {
+                ExpandoObjectConverter converter = new ExpandoObjectConverter();
+                dynamic config = JsonConvert.DeserializeObject<ExpandoObject>(configuration, converter);
+                string entityName = config.EntityName as string;
+                if (entityName != string.Empty)
+                {
+                    EntityMetaDataItem entity = CrmRepository.GetCrmServicesEntityMetadataAsync(entityName).Result;
+                    ViewModel.EntityMetaDataName =
+                        new BindableCollection<EntityMetadata>(CrmRepository.GetCrmServicesAllEntitiesAsync().Result
+                            .Select(s => s.EntityMetadata).OrderBy(o => o.SchemaName));
+                    var updateEntity = HasAttr(config, "UpdateEntity") ? (bool)config.UpdateEntity : false;
+                    ViewModel.UpdateEntity = updateEntity;
+                    ViewModel.SelectedEntityMetaDataName = entity.EntityMetadata;
+
+                    foreach (var item in config.CRMAttributeConfigLines)
+                    {
+                        var attributeName = item.Attribute as string;
+                        if (attributeName != string.Empty)
+                        {
+                            var itemConfiguration = item.Configuration as string;
+                            var attribute = ViewModel.SelectedEntityMetaDataName.Attributes
+                                .SingleOrDefault(a => a.LogicalName == attributeName);
+
+
+                            var provider = ViewModel.DataProviders.Where(s =>
+                                    s.GetType() == Type.GetType(item.DataProvider as string))
+                                .FirstOrDefault();
+
+                            var availableDataProvider = new BindableCollection<IDataProvider>();
+
+                            foreach (IDataProvider lazyProvider in ViewModel.LazyDataProviders
+                                .Where(w => w.Metadata.CrmTypeCodes.Contains(attribute.AttributeType.Value))
+                                .Select(s => s.Value))
+                                availableDataProvider.Add(lazyProvider);
+
+                            string config1 = itemConfiguration;
+                            try
+                            {
+                                config1 = Encoding.UTF8.GetString(Convert.FromBase64String(itemConfiguration));
+                            }
+                            catch (Exception) { }
+
+                            ViewModel.CRMAttributeConfigLines.Add(new CRMAttributeConfigLine
+                            {
+                                SelectedAttribute = attribute,
+                                SelectedDataProvider = provider,
+                                Configuration = config1,
+                                AvailableDataProvider = availableDataProvider
+                            });
+                        }
+                    }
+                }
+            }
+        }
+
+        public async Task<ReferenceData[]> Execute(ExecuteLog execLog)
+        {
+            return await Task.Run(() =>
+            {
+                ReferenceData data = new ReferenceData();
+                if (!CrmRepository.CrmClient.IsReady) return new ReferenceData[] {data};
+
+                Dictionary<string, CrmDataTypeWrapper> dataCollection = new Dictionary<string, CrmDataTypeWrapper>();
+                dynamic allData = null;
+                dynamic onlyData = null;
+                foreach (CRMAttributeConfigLine line in ViewModel.CRMAttributeConfigLines)
+                {
+                    if (line.SelectedDataProvider == null) continue;
+                    try
+                    {
+                        line.SelectedDataProvider.Init(ViewModel.SelectedEntityMetaDataName.LogicalName,
+                            line.SelectedAttribute.LogicalName, execLog.ParentReferenceData);
+
+                        IUIConfiguration currentDataProvider = line.SelectedDataProvider as IUIConfiguration;
+                        Application.Current.Dispatcher.Invoke(() =>
+                        {
+                            if (currentDataProvider?.Content != null)
+                                currentDataProvider.InitConfigData(line.Configuration);
+                        });
+
+                        if (line.SelectedDataProvider.GetType().ToString() ==
+                            "DataProvider.RandomName" && allData == null)
+                        {
+                            allData = line.SelectedDataProvider.GetData(line.Configuration);
+                        }
+                        else if (line.SelectedDataProvider.GetType().ToString() ==
+                                 "DataProvider.RandomAccount" && onlyData == null)
+                        {
+                            onlyData = line.SelectedDataProvider.GetData(line.Configuration);
+                        }
+
+                        string stringValue = "";
+                        CrmFieldType crmType;
+
+                        switch (line.SelectedAttribute.LogicalName)
+                        {
+                            case "firstname":
+                                stringValue = Convert.ToString(allData.Firstname);
+                                dataCollection.Add(line.SelectedAttribute.LogicalName,
+                                    new CrmDataTypeWrapper(stringValue, CrmFieldType.String));
+                                break;
+                            case "emailaddress1":
+                                stringValue = Convert.ToString(allData.Email);
+                                dataCollection.Add(line.SelectedAttribute.LogicalName,
+                                    new CrmDataTypeWrapper(stringValue, CrmFieldType.String));
+                                break;
+                            case "lastname":
+                                stringValue = Convert.ToString(allData.Lastname);
+                                dataCollection.Add(line.SelectedAttribute.LogicalName,
+                                    new CrmDataTypeWrapper(stringValue, CrmFieldType.String));
+                                break;
+                            case "gendercode":
+                                int intValue = Convert.ToInt32(allData.Gender);
+                                crmType = CrmFieldType.Picklist;
+                                dataCollection.Add(line.SelectedAttribute.LogicalName,
+                                    new CrmDataTypeWrapper(intValue, crmType));
+                                break;
+                            default:
+                                try
+                                {
+                                    foreach (KeyValuePair<string, CrmDataTypeWrapper> item in line.SelectedDataProvider
+                                        .GetDictionary(line.Configuration, dataCollection))
+                                        dataCollection.Add(item.Key, item.Value);
+                                }
+                                catch (Exception e)
+                                {
+                                    UILogger.ProgressMessage = string.Format("Exception: {0}", e.Message);
+                                }
+
+                                break;
+                        }
+                    }
+                    catch (Exception ex)
+                    {
+                        UILogger.ProgressMessage = string.Format("Exception: {0}", ex.Message);
+                    }
+                }
+
+                try
+                {
+                    UILogger.ProgressMessage = string.Format("Currently creating {0}", ViewModel.SelectedEntityMetaDataName.LogicalName);
+                    if (ViewModel.UpdateEntity)
+                    {
+                        if (CrmRepository.CrmClient.UpdateEntity(execLog.ParentReferenceData.EntityLogicalName,
+                            ViewModel.SelectedEntityMetaDataName.PrimaryIdAttribute,
+                            execLog.ParentReferenceData.EntityId, dataCollection, string.Empty, false, new Guid()))
+                        {
+                            data.EntityId = execLog.ParentReferenceData.EntityId;
+                            data.EntityLogicalName = execLog.ParentReferenceData.EntityLogicalName;
+                            data.Columns = dataCollection;
+                        }
+                    }
+                    else
+                    {
+                        Guid recordId = CrmRepository.CrmClient.CreateNewRecord(ViewModel.SelectedEntityMetaDataName.LogicalName, dataCollection, string.Empty);
+
+                        if (CrmRepository.CrmClient.LastCrmException != null)
+                            UILogger.ProgressMessage = string.Format("Error: {0}", CrmRepository.CrmClient.LastCrmError);
+                        else
+                        {
+                            data.EntityId = recordId;
+                            data.EntityLogicalName = ViewModel.SelectedEntityMetaDataName.LogicalName;
+                            data.Columns = dataCollection;
+                        }
+                    }
+                }
+                catch (FaultException<OrganizationServiceFault> ex)
+                {
+                    UILogger.ProgressMessage = "The application terminated with an error.";
+                    UILogger.ProgressMessage = string.Format("Timestamp: {0}", ex.Detail.Timestamp);
+                    UILogger.ProgressMessage = string.Format("Code: {0}", ex.Detail.ErrorCode);
+                    UILogger.ProgressMessage = string.Format("Message: {0}", ex.Detail.Message);
+                }
+                catch (TimeoutException ex)
+                {
+                    UILogger.ProgressMessage = "The application terminated with an error.";
+                    UILogger.ProgressMessage = string.Format("Message: {0}", ex.Message);
+                    UILogger.ProgressMessage = string.Format("StackTrace: {0}", ex.StackTrace);
+                }
+                catch (Exception ex)
+                {
+                    UILogger.ProgressMessage = "The application terminated with an error.";
+                    UILogger.ProgressMessage = string.Format("Message: {0}", ex.Message);
+                }
+
+
+                return new[] {data};
+            });
+        }
+
+        private PluginContract.IPlugin GetThis()
+        {
+            return this;
+        }
+
+        #endregion Methods
+    }
+}

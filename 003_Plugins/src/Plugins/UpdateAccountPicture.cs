@@ -1,0 +1,119 @@
+using Microsoft.Xrm.Tooling.Connector;
+using Newtonsoft.Json;
+using Newtonsoft.Json.Converters;
+using PluginContract;
+using Plugins.ViewModel;
+using Plugins.Views;
+using Services.Interfaces;
+using System;
+using System.Collections.Generic;
+using System.ComponentModel.Composition;
+using System.ComponentModel.Composition.Hosting;
+using System.Dynamic;
+using System.IO;
+using System.Linq;
+using System.Threading.Tasks;
+
+namespace Plugins
+{
+    [PluginMetadata(typeof(UpdateAccountPicture),
+        "Update Account Picture",
+        "This plugin can update an account picture")]
+    [InheritedExport]
+    [PartCreationPolicy(CreationPolicy.NonShared)]
+    public class UpdateAccountPicture : BasePlugin<UpdatePictureViewModel, UpdatePictureView>, IPlugin
+    {
+        private Random random = new Random();
+        #region Constructor
+        [ImportingConstructor]
+        public UpdateAccountPicture(CompositionContainer compositionContainer,
+            ICrmRepository crmRepository)
+        {
+            CompositionContainer = compositionContainer;
+            CrmRepository = crmRepository;
+            MinIterations = 1;
+            MaxIterations = 1;
+        }
+        #endregion
+
+        public string Configuration
+        {
+            get
+            {
+                try
+                {
+                    return JsonConvert.SerializeObject(new { Path = ViewModel.Path });
+                }
+                catch (Exception)
+                {
+                    return string.Empty;
+                }
+            }
+        }
+
+        public void InitConfiguration(string configuration)
+        {
+            ViewModel.SetIPlugin(() => this);
+            if (configuration != string.Empty)
+            {
+                ExpandoObjectConverter converter = new ExpandoObjectConverter();
+                dynamic oldConfig = JsonConvert.DeserializeObject<ExpandoObject>(configuration, converter);
+                string path = oldConfig.Path as string;
+                if (path != string.Empty)
+                    ViewModel.Path = path;
+            }
+        }
+
+        public async Task<ReferenceData[]> Execute(ExecuteLog execLog)
+        {
+            ReferenceData referenceData = execLog.ParentReferenceData;
+            return await Task.Run(() =>
+            {
+                ReferenceData entity = new ReferenceData();
+                if (CrmRepository.CrmClient.IsReady)
+                {
+                    try
+                    {
+                        // Get the path to a random .png or .jpg image
+                        var Images = Directory.EnumerateFiles(ViewModel.Path, "*.*", SearchOption.AllDirectories)
+                                      .Where(s => s.EndsWith(".png") || s.EndsWith(".jpg"));
+
+                        // Read image file
+                        byte[] imageFileData = File.ReadAllBytes(Images.ToArray()[random.Next(Images.ToArray().Length)]);
+
+                        // Prepare values for update
+                        Dictionary<string, CrmDataTypeWrapper> columns = new Dictionary<string, CrmDataTypeWrapper>();
+                        string entityName = "account";
+                        CrmFieldType type = CrmFieldType.Raw;
+                        columns.Add("entityimage", new CrmDataTypeWrapper(imageFileData, type));
+
+                        try
+                        {
+                            // Update account picture
+                            if (CrmRepository.CrmClient.UpdateEntity(entityName,
+                                           // Guid ID field
+                                           "accountid",
+                                           referenceData.EntityId,
+                                           columns))
+                            {
+                                entity.EntityId = referenceData.EntityId;
+                                entity.EntityLogicalName = entityName;
+                                entity.Columns = columns;
+                            }
+                        }
+                        catch (Exception)
+                        {
+                        }
+                    }
+                    catch (Exception)
+                    {
+                    }
+                }
+                return new ReferenceData[] { entity };
+            });
+        }
+
+        #region Filter
+        #endregion
+    }
+}

@@ -1,0 +1,284 @@
+using PluginContract;
+using Services.Interfaces;
+using System;
+using System.Collections.Generic;
+using System.ComponentModel.Composition;
+using System.ComponentModel.Composition.Hosting;
+using System.Linq;
+using System.Threading.Tasks;
+using Plugins.Interfaces;
+using Plugins.ViewModel;
+using Newtonsoft.Json;
+using Plugins.Views;
+using Plugins.Providers;
+using Microsoft.Xrm.Tooling.Connector;
+using System.ServiceModel;
+using Microsoft.Xrm.Sdk.Metadata;
+using System.IO;
+using Microsoft.Xrm.Sdk;
+using XMLReader;
+using Caliburn.Micro;
+
+namespace Plugins
+{
+    [PluginMetadata(typeof(CreateEntityFromExcelXmlPlugin),
+    "Create Records from Excel Xml",
+    "This is a plugin to create records for any entity from an XML Excel File")]
+    [InheritedExport]
+    [PartCreationPolicy(CreationPolicy.NonShared)]//Must be configured for every export
+    public partial class CreateEntityFromExcelXmlPlugin : BasePlugin<CreateEntityFromExcelXmlPluginViewModel, CreateEntityFromExcelXmlPluginView>, IPlugin
+    {
+
+        List<Tuple<string, List<OptionMetadata>>> Options = new List<Tuple<string, List<OptionMetadata>>>();
+        Random random = new Random();
+        [ImportingConstructor]
+        public CreateEntityFromExcelXmlPlugin(CompositionContainer compositionContainer,
+                                               ICrmRepository crmRepository,IUILogger UILogger)
+        {
+            CompositionContainer = compositionContainer;
+            CrmRepository = crmRepository;
+
+            MinIterations = 1;
+            MaxIterations = 1;
+            this.UILogger = UILogger;
+        }
+
+
+        #region IPlugin
+        public string Configuration
+        {
+            get
+            {
+                try
+                {
+                    return JsonConvert.SerializeObject(new
+                    {
+                        Path = ViewModel.Path,
+                        EntityName = ViewModel.SelectedEntityMetaData.LogicalName,
+                        CRMAttributeConfigLines = ViewModel.CRMAttributeConfigLines
+                                                .Select(item => new
+                                                {
+                                                    Attribute = item.SelectedAttribute.LogicalName,
+                                                    DataProvider = item.SelectedDataProvider != null ? item.SelectedDataProvider.GetType() : null,
+                                                    Configuration = item.Configuration
+                                                })
+                    });
+                }
+                catch (Exception)//If it fails just save it without configuration at all
+                {
+                    return string.Empty;
+                }
+            }
+        }
+
+        public void InitConfiguration(string configuration)
+        {
+
+            ViewModel.SetIPlugin(() => this);
+
+            if (configuration != string.Empty)
+            {
+                var c = new Newtonsoft.Json.Converters.ExpandoObjectConverter();
+                dynamic d = Newtonsoft.Json.JsonConvert.DeserializeObject<System.Dynamic.ExpandoObject>(configuration, c);
+                
+                var entityName = d.EntityName as string;
+                if (entityName != string.Empty)
+                {
+                    EntityMetadata selectedEntityMetadata = ViewModel.EntityMetaData.SingleOrDefault(e => e.LogicalName == entityName);
+                    ViewModel.SelectedEntityMetaData = selectedEntityMetadata;
+                    var path = d.Path as string;
+                    if (path != string.Empty)
+                    {
+                        ViewModel.Path = path;
+                    }
+
+                    foreach (var item in d.CRMAttributeConfigLines)
+                    {
+                        var attributeName = item.Attribute as string;
+
+                        if (attributeName != string.Empty)
+                        {
+                            var configuration1 = item.Configuration as string;
+                            var attribute = ViewModel.SelectedEntityMetaData.Attributes.SingleOrDefault(a => a.LogicalName == attributeName);
+                            var dataProvider = ViewModel.DataProviders.Where(s => s.GetType() == Type.GetType(item.DataProvider as string)).FirstOrDefault();
+
+                            BindableCollection<IDataProvider> dataProviderBindableCollection = new BindableCollection<IDataProvider>();
+                            foreach (var d1 in ViewModel.LazyDataProviders.Where(w => w.Metadata.CrmTypeCodes.Contains(attribute.AttributeType.Value))
+                                                                          .Select(s => s.Value))
+                            {
+                                dataProviderBindableCollection.Add(d1);
+                            }
+
+                            ViewModel.CRMAttributeConfigLines.Add(new CRMAttributeConfigLine
+                            {
+                                SelectedAttribute = attribute,
+                                SelectedDataProvider = dataProvider,
+                                Configuration = configuration1,
+                                AvailableDataProvider = dataProviderBindableCollection
+
+                            });
+
+                        }
+
+                    }
+                }
+
+            }
+        }
+
+
+        public async Task<ReferenceData[]> Execute(ExecuteLog execLog)
+        {
+
+
+            return await Task.Run(() =>
+            {
+                var rds = new List<ReferenceData>();
+
+                if (!CrmRepository.CrmClient.IsReady)
+                    return rds.ToArray();
+
+                var columns = new Dictionary<string, CrmDataTypeWrapper>();
+
+                Data randomlyChosenRow = null;
+                foreach (var line in ViewModel.CRMAttributeConfigLines)
+                {
+
+                    if (line.SelectedDataProvider != null)//If there is selected provider use that 
+                    {
+                        try
+                        {
+                            line.SelectedDataProvider.Init(ViewModel.SelectedEntityMetaData.LogicalName, line.SelectedAttribute.LogicalName,
+                                    execLog.ParentReferenceData);
+
+                            var providerDictionary = line.SelectedDataProvider.GetDictionary(line.Configuration, columns);
+                            foreach (var item in providerDictionary)
+                            {
+
+                                    columns.Add(item.Key, item.Value);
+                            }
+
+
+
+                        }
+                        catch (Exception)//Error from IDataProvider not in service!
+                        {
+                            continue; //Skip this specific provider
+                        }
+                    }
+                    else //If there is no selected provider use the value from the excel file
+                    {
+                            if (line.SelectedAttribute != null)
+                            {
+                                
+                            if (randomlyChosenRow == null)
+                            {
+
+                                var XmlDataWithoutHeader = ViewModel.XmlData.Skip(1); //Remove Excel Header
+                                randomlyChosenRow = XmlDataWithoutHeader.ElementAt(random.Next(XmlDataWithoutHeader.Count())); //To not make each field random we use the same random row for every CRM attribute config line
+                            }
+                                    XMLReader.Data.CellRow crmItemFromXml = randomlyChosenRow.CellRows.Where(w => w.Name == line.SelectedAttribute
+                                                                            .DisplayName.LocalizedLabels.Where(v => v.LanguageCode == 1033).SingleOrDefault().Label).SingleOrDefault();
+                                    switch (line.SelectedAttribute.AttributeType)
+                                    {
+                                        case AttributeTypeCode.Boolean:
+                                            bool boolResult = false;
+                                            bool.TryParse(crmItemFromXml.Value, out boolResult);
+                                            columns.Add(line.SelectedAttribute.LogicalName, new CrmDataTypeWrapper(Convert.ToBoolean(boolResult), CrmFieldType.Boolean));
+                                            break;
+
+                                        case AttributeTypeCode.Money:
+                                            Int32 decimalResult = 0;
+                                            Int32.TryParse(crmItemFromXml.Value, out decimalResult);
+                                            columns.Add(line.SelectedAttribute.LogicalName, new CrmDataTypeWrapper(Convert.ToDecimal(decimalResult), CrmFieldType.Money));
+                                            break;
+
+                                        case AttributeTypeCode.Integer:
+                                            Int32 intResult = 0;
+                                            Int32.TryParse(crmItemFromXml.Value, out intResult);
+                                            columns.Add(line.SelectedAttribute.LogicalName, new CrmDataTypeWrapper(intResult, CrmFieldType.Numeric));
+                                            break;
+
+                                        case AttributeTypeCode.Picklist:
+                                            try
+                                            {
+                                                var eq = GetPicklistOptions(line.SelectedAttribute.EntityLogicalName, line.SelectedAttribute.LogicalName).Where(w => w.Label.LocalizedLabels.Where(v => v.LanguageCode == 1033).SingleOrDefault().Label == crmItemFromXml.Value).FirstOrDefault();
+
+                                                if (eq != null)
+                                                    columns.Add(line.SelectedAttribute.LogicalName, new CrmDataTypeWrapper(eq.Value, CrmFieldType.Picklist));
+                                            }
+                                            catch (Exception) {  } //If something when wrong we do not want to add that item aswell as not to crash
+                                            break;
+
+                                        case AttributeTypeCode.String:
+                                            columns.Add(line.SelectedAttribute.LogicalName, new CrmDataTypeWrapper(crmItemFromXml.Value, CrmFieldType.String));
+                                            break;
+
+                                        default:
+                                            break;
+                                    }//End of Type Switch
+
+                            }//End if Sel Attribute != null
+                        
+
+                    }//End of else DataProvider == null
+
+                }//End of foreach CrmAttributeLine
+
+                try
+                {
+                    var rd = new ReferenceData();
+                    rd.EntityId = CrmRepository.CrmClient.CreateNewRecord(ViewModel.SelectedEntityMetaData.LogicalName,
+                        columns, "", false, new Guid());
+
+                    rd.EntityLogicalName = ViewModel.SelectedEntityMetaData.LogicalName;
+
+                    rd.Columns = columns;
+
+                    if (CrmRepository.CrmClient.LastCrmException != null)
+                    {
+                        UILogger.ProgressMessage = $"Error: {CrmRepository.CrmClient.LastCrmError}";
+                    }
+                    else
+                    {
+                        rds.Add(rd);
+                    }
+                }
+                catch (FaultException<OrganizationServiceFault> ex)
+                {
+                    UILogger.ProgressMessage = "The application terminated with an error.";
+                    UILogger.ProgressMessage = $"Timestamp: {ex.Detail.Timestamp}";
+                    UILogger.ProgressMessage = $"Code: {ex.Detail.ErrorCode}";
+                    UILogger.ProgressMessage = $"Message: {ex.Detail.Message}";
+                }
+                catch (System.TimeoutException ex)
+                {
+                    UILogger.ProgressMessage = "The application terminated with an error.";
+                    UILogger.ProgressMessage = $"Message: {ex.Message}";
+                    UILogger.ProgressMessage = $"StackTrace: {ex.StackTrace}";
+                }
+                catch (Exception ex)
+                {
+                    UILogger.ProgressMessage = "The application terminated with an error.";
+                    UILogger.ProgressMessage = $"Message: {ex.Message}";
+                }
+                
+
+
+                return rds.ToArray();
+            });
+
+
+        }
+
+
+
+
+
+
+        #endregion IPlugin
+
+
+
+    }
+}

@@ -1,0 +1,10 @@
+using System.Collections.Generic;
+using System.Threading.Tasks;
+
+namespace Services.Interfaces
+{
+    public interface IDataRepository
+    {
+        Task<IEnumerable<Address>> LoadAddressesAsync();
+    }
+}
