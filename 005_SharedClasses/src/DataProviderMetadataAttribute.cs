@@ -12,7 +12,7 @@ namespace PluginContract
             Type declaredType,
             string title,
             string description,
-            AttributeTypeCode[] crmTypeCodes)
+            params AttributeTypeCode[] crmTypeCodes)
             : base(null, typeof(IDataProvider))
         {
             this.DeclaredType = declaredType;

@@ -9,7 +9,7 @@ namespace PluginContract
         public string EntityLogicalName { get; set; }
         public Guid EntityId{ get; set; }
         
-        public Dictionary<string, CrmDataTypeWrapper> Record
+        public Dictionary<string, CrmDataTypeWrapper> Columns
         {
             get;
             set;               

@@ -1,7 +1,7 @@
 using Caliburn.Micro;
 using PluginContract;
 using System;
-
+using System.Collections.Generic;
 using System.Text;
 using Microsoft.Xrm.Sdk;
 using DataProvider.Configuration;
@@ -75,6 +75,55 @@ namespace DataProvider
                 return (T)values.GetValue(_Random.Next(values.Length));
             }
         }
+        #region IDataProvider
+        private static readonly string[] personAttributes = { "firstname", "lastname", "emailaddress1", "gendercode" };
+        private Person person;
+
+        public object GetData(string configuration)
+        {
+            var gender = random.Next(1, 3);
+            var newPerson = new Person
+            {
+                Gender = gender,
+                Firstname = randomItem(gender == 1 ? ViewModel.ArrMaleNames : ViewModel.ArrFemaleNames),
+                Lastname = randomItem(ViewModel.ArrLastNames)
+            };
+            newPerson.Email = $"{RemoveSpecialCharacters(newPerson.Firstname + "." + newPerson.Lastname).ToLower()}@{ViewModel.Domain}";
+            return newPerson;
+        }
+
+        public Dictionary<string, CrmDataTypeWrapper> GetDictionary(string configuration, Dictionary<string, CrmDataTypeWrapper> currentData)
+        {
+            // one person a record: a new one when the record holds none of its fields yet
+            if (person == null || !personAttributes.Any(currentData.ContainsKey))
+            {
+                person = (Person)GetData(configuration);
+            }
+            var dictionary = new Dictionary<string, CrmDataTypeWrapper>();
+            switch (attributeName)
+            {
+                case "firstname":
+                    dictionary.Add(attributeName, new CrmDataTypeWrapper(person.Firstname, CrmFieldType.String));
+                    break;
+                case "lastname":
+                    dictionary.Add(attributeName, new CrmDataTypeWrapper(person.Lastname, CrmFieldType.String));
+                    break;
+                case "emailaddress1":
+                    dictionary.Add(attributeName, new CrmDataTypeWrapper(person.Email, CrmFieldType.String));
+                    break;
+                case "gendercode":
+                    dictionary.Add(attributeName, new CrmDataTypeWrapper(person.Gender, CrmFieldType.Picklist));
+                    break;
+            }
+            return dictionary;
+        }
+
+        private string randomItem(string[] items)
+        {
+            return items == null || items.Length == 0 ? string.Empty : items[random.Next(items.Length)].Trim();
+        }
+        #endregion
+
         #region IUIConfiguration
         public RandomNameConfigurationViewModel ViewModel
         {

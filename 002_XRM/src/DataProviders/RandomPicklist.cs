@@ -1,4 +1,6 @@
 using System;
+using System.Collections.Generic;
+using System.Linq;
 using Microsoft.Xrm.Tooling.Connector;
 using PluginContract;
 using Microsoft.Xrm.Sdk.Query;
@@ -30,6 +32,34 @@ namespace DataProvider
         Object IDataProvider.GetData(string configuration)
         {
             return null;
+        }
+
+        public Dictionary<string, CrmDataTypeWrapper> GetDictionary(string configuration, Dictionary<string, CrmDataTypeWrapper> currentData)
+        {
+            var values = new List<int>();
+            if (!string.IsNullOrEmpty(configuration))
+            {
+                foreach (var option in configuration.Split(new string[] { ",", ";" }, StringSplitOptions.RemoveEmptyEntries))
+                {
+                    int value;
+                    if (Int32.TryParse(option, out value))
+                        values.Add(value);
+                }
+            }
+            if (values.Count == 0)
+            {
+                var attribute = CrmRepository.GetCrmServicesEntityMetadataAsync(entityName).Result.EntityMetadata.Attributes
+                    .OfType<EnumAttributeMetadata>().Single(a => a.LogicalName == attributeName);
+                values.AddRange(attribute.OptionSet.Options.Select(o => o.Value.Value));
+            }
+
+            return new Dictionary<string, CrmDataTypeWrapper>
+            {
+                {
+                    attributeName,
+                    new CrmDataTypeWrapper(values[random.Next(values.Count)], CrmFieldType.Picklist)
+                }
+            };
         }
     }
 }

@@ -203,7 +203,7 @@ namespace Plugins
                                     switch (line.SelectedAttribute.AttributeType.Value)
                                     {
                                         case AttributeTypeCode.Uniqueidentifier:
-                                            values.Add(line.SelectedAttribute.LogicalName, new CrmDataTypeWrapper(new Guid(csvValue), CrmFieldType.Uniqueidentifier));
+                                            values.Add(line.SelectedAttribute.LogicalName, new CrmDataTypeWrapper(new Guid(csvValue), CrmFieldType.UniqueIdentifier));
                                             break;
                                         case AttributeTypeCode.Lookup:
                                             values.Add(line.SelectedAttribute.LogicalName, new CrmDataTypeWrapper(new Guid(csvValue), CrmFieldType.Lookup, line.SelectedAttribute.EntityLogicalName));
@@ -214,22 +214,22 @@ namespace Plugins
                                         case AttributeTypeCode.Integer:
                                             int value = 0;
                                             int.TryParse(csvValue, out value);
-                                            values.Add(line.SelectedAttribute.LogicalName, new CrmDataTypeWrapper(value, CrmFieldType.Int));
+                                            values.Add(line.SelectedAttribute.LogicalName, new CrmDataTypeWrapper(value, CrmFieldType.CrmNumber));
                                             break;
                                         case AttributeTypeCode.Decimal:
                                             decimal convertedDecimal = 0;
                                             decimal.TryParse(csvValue, out convertedDecimal);
-                                            values.Add(line.SelectedAttribute.LogicalName, new CrmDataTypeWrapper(convertedDecimal, CrmFieldType.Decimal));
+                                            values.Add(line.SelectedAttribute.LogicalName, new CrmDataTypeWrapper(convertedDecimal, CrmFieldType.CrmDecimal));
                                             break;
                                         case AttributeTypeCode.Money:
                                             decimal convertedCurrency = 0;
                                             decimal.TryParse(csvValue, out convertedCurrency);
-                                            values.Add(line.SelectedAttribute.LogicalName, new CrmDataTypeWrapper(Convert.ToDecimal(convertedCurrency), CrmFieldType.Money));
+                                            values.Add(line.SelectedAttribute.LogicalName, new CrmDataTypeWrapper(Convert.ToDecimal(convertedCurrency), CrmFieldType.CrmMoney));
                                             break;
                                         case AttributeTypeCode.Boolean:
                                             bool convertedBoolean = false;
                                             bool.TryParse(csvValue, out convertedBoolean);
-                                            values.Add(line.SelectedAttribute.LogicalName, new CrmDataTypeWrapper(Convert.ToBoolean(convertedBoolean), CrmFieldType.Boolean));
+                                            values.Add(line.SelectedAttribute.LogicalName, new CrmDataTypeWrapper(Convert.ToBoolean(convertedBoolean), CrmFieldType.CrmBoolean));
                                             break;
                                         case AttributeTypeCode.Picklist:
                                             try

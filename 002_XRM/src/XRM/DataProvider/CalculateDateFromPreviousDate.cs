@@ -39,7 +39,7 @@ namespace DataProvider
 					num = int.Parse(timeString.Substring(0, timeString.Length - 1));
 
 					
-					if (currentData.ContainsKey(fieldName) && currentData[fieldName].Type == CrmFieldType.DateTime)
+					if (currentData.ContainsKey(fieldName) && currentData[fieldName].Type == CrmFieldType.CrmDateTime)
 					{
 						var newValue = (currentData[fieldName].Value as DateTime?);
 						if (newValue.HasValue)
@@ -66,7 +66,7 @@ namespace DataProvider
 
 							var newDate = newValue.Value.Add(timeSpan);
 							
-							dic.Add(attributeName, new CrmDataTypeWrapper(newDate, CrmFieldType.DateTime));
+							dic.Add(attributeName, new CrmDataTypeWrapper(newDate, CrmFieldType.CrmDateTime));
 						}
 					}
 				}

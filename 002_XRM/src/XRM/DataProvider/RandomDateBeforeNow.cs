@@ -35,7 +35,7 @@ namespace DataProvider
 			
 			var randomDay = random.Next(min, max);
 			var date = DateTime.Now.Subtract(new TimeSpan(randomDay, 0, 0, 0));
-			return new Dictionary<string, CrmDataTypeWrapper> { { attributeName, new CrmDataTypeWrapper(date, CrmFieldType.DateTime) } };
+			return new Dictionary<string, CrmDataTypeWrapper> { { attributeName, new CrmDataTypeWrapper(date, CrmFieldType.CrmDateTime) } };
 		}
 	}
 }

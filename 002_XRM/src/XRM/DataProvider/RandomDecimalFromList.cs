@@ -35,7 +35,7 @@ namespace DataProvider
 
 					if (randomDec != 0.0M)
 					{
-						dic.Add(attributeName, new CrmDataTypeWrapper(randomDec, CrmFieldType.Decimal));
+						dic.Add(attributeName, new CrmDataTypeWrapper(randomDec, CrmFieldType.CrmDecimal));
 					}
 				}
 			}

@@ -44,7 +44,7 @@ namespace DataProvider
 
 			double randomDouble = Convert.ToDouble(randomInt);
 			
-			return new Dictionary<string, CrmDataTypeWrapper> { { attributeName, new CrmDataTypeWrapper(randomDouble, CrmFieldType.Float) } };
+			return new Dictionary<string, CrmDataTypeWrapper> { { attributeName, new CrmDataTypeWrapper(randomDouble, CrmFieldType.CrmFloat) } };
 		}
 	}
 }

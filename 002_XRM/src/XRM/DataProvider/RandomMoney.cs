@@ -43,7 +43,7 @@ namespace DataProvider
 
 			decimal randomDecimal = Convert.ToDecimal(randomInt);
 			
-			return new Dictionary<string, CrmDataTypeWrapper> { { attributeName, new CrmDataTypeWrapper(randomDecimal, CrmFieldType.Money) } };
+			return new Dictionary<string, CrmDataTypeWrapper> { { attributeName, new CrmDataTypeWrapper(randomDecimal, CrmFieldType.CrmMoney) } };
 		}
 	}
 }

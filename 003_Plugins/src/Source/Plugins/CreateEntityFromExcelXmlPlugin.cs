@@ -184,19 +184,19 @@ namespace Plugins
                                         case AttributeTypeCode.Boolean:
                                             bool boolResult = false;
                                             bool.TryParse(crmItemFromXml.Value, out boolResult);
-                                            columns.Add(line.SelectedAttribute.LogicalName, new CrmDataTypeWrapper(Convert.ToBoolean(boolResult), CrmFieldType.Boolean));
+                                            columns.Add(line.SelectedAttribute.LogicalName, new CrmDataTypeWrapper(Convert.ToBoolean(boolResult), CrmFieldType.CrmBoolean));
                                             break;
 
                                         case AttributeTypeCode.Money:
                                             Int32 decimalResult = 0;
                                             Int32.TryParse(crmItemFromXml.Value, out decimalResult);
-                                            columns.Add(line.SelectedAttribute.LogicalName, new CrmDataTypeWrapper(Convert.ToDecimal(decimalResult), CrmFieldType.Money));
+                                            columns.Add(line.SelectedAttribute.LogicalName, new CrmDataTypeWrapper(Convert.ToDecimal(decimalResult), CrmFieldType.CrmMoney));
                                             break;
 
                                         case AttributeTypeCode.Integer:
                                             Int32 intResult = 0;
                                             Int32.TryParse(crmItemFromXml.Value, out intResult);
-                                            columns.Add(line.SelectedAttribute.LogicalName, new CrmDataTypeWrapper(intResult, CrmFieldType.Numeric));
+                                            columns.Add(line.SelectedAttribute.LogicalName, new CrmDataTypeWrapper(intResult, CrmFieldType.CrmNumber));
                                             break;
 
                                         case AttributeTypeCode.Picklist:
