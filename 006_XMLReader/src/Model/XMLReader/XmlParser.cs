@@ -13,7 +13,7 @@ namespace XMLReader
             XNamespace d = "urn:schemas-microsoft-com:office:spreadsheet";
             var xml = System.IO.File.ReadAllText(fileName);
             string cleanXml = Regex.Replace(xml, @"<Data\b[^>]+>([^<]*(?:(?!</Data)<[^<]*)*)</Data>",
-              m => m.Value.Replace("&", "&amp;"));
+              m => Regex.Replace(m.Value, "&(?!#?\\w+;)", "&amp;"));
             XDocument xDoc = XDocument.Parse(cleanXml);
 
             IEnumerable<XElement> query1 = xDoc.Descendants(d + "Worksheet")
