@@ -70,7 +70,7 @@ namespace Plugins
                             {
                                 Attribute = item.SelectedAttribute.LogicalName,
                                 DataProvider = item.SelectedDataProvider.GetType(),
-                                Configuration = Convert.ToBase64String(Encoding.UTF8.GetBytes(item.Configuration ?? string.Empty))
+                                Configuration = Convert.ToBase64String(Encoding.UTF8.GetBytes((item.SelectedDataProvider as IUIConfiguration)?.GetConfigData() ?? item.Configuration ?? string.Empty))
                             })
                     });
                 }
@@ -130,6 +130,7 @@ namespace Plugins
                                 config1 = Encoding.UTF8.GetString(Convert.FromBase64String(itemConfiguration));
                             }
                             catch (Exception) { }
+                            (provider as IUIConfiguration)?.InitConfigData(config1);
 
                             ViewModel.CRMAttributeConfigLines.Add(new CRMAttributeConfigLine
                             {

@@ -1,3 +1,4 @@
+using Caliburn.Micro;
 using Model;
 using Plugins.Views;
 using Plugins.ViewModel;
@@ -206,7 +207,7 @@ namespace Plugins
                                             values.Add(line.SelectedAttribute.LogicalName, new CrmDataTypeWrapper(new Guid(csvValue), CrmFieldType.UniqueIdentifier));
                                             break;
                                         case AttributeTypeCode.Lookup:
-                                            values.Add(line.SelectedAttribute.LogicalName, new CrmDataTypeWrapper(new Guid(csvValue), CrmFieldType.Lookup, line.SelectedAttribute.EntityLogicalName));
+                                            values.Add(line.SelectedAttribute.LogicalName, new CrmDataTypeWrapper(new Guid(csvValue), CrmFieldType.Lookup, ((LookupAttributeMetadata)line.SelectedAttribute).Targets[0]));
                                             break;
                                         case AttributeTypeCode.String:
                                             values.Add(line.SelectedAttribute.LogicalName, new CrmDataTypeWrapper(csvValue, CrmFieldType.String));

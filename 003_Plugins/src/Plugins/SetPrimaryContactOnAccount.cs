@@ -96,7 +96,7 @@ namespace Plugins
                         if (contactId != Guid.Empty)
                         {
                             Dictionary<string, CrmDataTypeWrapper> columns = new Dictionary<string, CrmDataTypeWrapper>();
-                            columns.Add("primarycontactid", new CrmDataTypeWrapper(contactId, CrmFieldType.Lookup));
+                            columns.Add("primarycontactid", new CrmDataTypeWrapper(contactId, CrmFieldType.Lookup, "contact"));
                             CrmRepository.CrmClient.UpdateEntity("account", "accountid",
                                 execLog.ParentReferenceData.EntityId, columns);
                         }

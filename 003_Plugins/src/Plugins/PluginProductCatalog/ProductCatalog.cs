@@ -3,7 +3,6 @@ using Newtonsoft.Json;
 using Newtonsoft.Json.Converters;
 using PluginContract;
 using Plugins.ViewModel;
-using Services.Enums;
 using Services.Interfaces;
 using System;
 using System.Collections.Concurrent;
@@ -152,7 +151,8 @@ namespace Plugins
                                    try
                                    {
                                        newEntity["productnumber"] = String.Format("{0}-{1}", item.ToUpper(), i);
-                                       parentFamilyId = CrmRepository.CrmClient.Create(newEntity);
+                                       newEntity.Id = parentFamilyId = CrmRepository.CrmClient.Create(newEntity);
+                                       lst.Entities.Add(newEntity);
                                        break;
                                    }
                                    catch (Exception)

@@ -2,10 +2,12 @@ using System;
 using System.Collections.Generic;
 using System.ComponentModel.Composition.Hosting;
 using System.Dynamic;
+using System.Linq;
 using System.Runtime.Serialization;
 using System.Windows;
 using System.Windows.Documents;
 using Caliburn.Micro;
+using Microsoft.Xrm.Sdk.Metadata;
 using Plugins.ViewModel;
 using Services.Interfaces;
 
@@ -115,6 +117,22 @@ namespace Plugins
         protected bool HasAttr(ExpandoObject expando, string key)
         {
            return ((IDictionary<string, object>)expando).ContainsKey(key);
+        }
+
+        /// <summary>
+        /// The options of a picklist attribute from the CRM metadata, kept in the plug-in's options cache
+        /// </summary>
+        protected List<OptionMetadata> GetPicklistOptions(List<Tuple<string, List<OptionMetadata>>> options, string entityName, string attributeName)
+        {
+            var key = $"{entityName}.{attributeName}";
+            var cached = options.FirstOrDefault(o => o.Item1 == key);
+            if (cached == null)
+            {
+                var attribute = (EnumAttributeMetadata)CrmRepository.GetCrmServicesEntityMetadataAsync(entityName).Result.EntityMetadata.Attributes.Single(a => a.LogicalName == attributeName);
+                cached = Tuple.Create(key, attribute.OptionSet.Options.ToList());
+                options.Add(cached);
+            }
+            return cached.Item2;
         }
     }
 }

@@ -7,7 +7,6 @@ using PluginContract;
 using System.Windows;
 using Plugins.Views;
 using Plugins.ViewModel;
-using Plugins.Model;
 using XMLReader;
 using System.Dynamic;
 using Newtonsoft.Json;
@@ -19,6 +18,7 @@ using Microsoft.Xrm.Sdk.Metadata;
 using Microsoft.Xrm.Tooling.Connector;
 using Services;
 using Services.Interfaces;
+using IPlugin = PluginContract.IPlugin;
 
 namespace Plugins
 {

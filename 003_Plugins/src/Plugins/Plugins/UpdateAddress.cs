@@ -9,7 +9,6 @@ using System.Windows;
 using System.Windows.Input;
 using Plugins.Views;
 using Plugins.ViewModel;
-using Plugins.Model;
 using XMLReader;
 using System.Dynamic;
 using Newtonsoft.Json;
@@ -23,6 +22,7 @@ using Microsoft.Xrm.Sdk.Metadata;
 using Microsoft.Xrm.Tooling.Connector;
 using Services;
 using Services.Interfaces;
+using IPlugin = PluginContract.IPlugin;
 
 namespace Plugins
 {

@@ -10,6 +10,7 @@ namespace Plugins.ViewModel
     using Microsoft.Xrm.Sdk.Client;
     using Microsoft.Xrm.Sdk;
     using Microsoft.Xrm.Sdk.Query;
+    using IPlugin = PluginContract.IPlugin;
 
     [Export(typeof(GetExistingEntitiesViewModel))]
     [PartCreationPolicy(CreationPolicy.NonShared)]

@@ -19,6 +19,7 @@ namespace Plugins.ViewModel
     using System.Threading.Tasks;
     using System.Windows.Controls;
     using System.Windows.Forms;
+    using IPlugin = PluginContract.IPlugin;
 
     [Export(typeof(ImportFromCSVPluginViewModel))]
     [PartCreationPolicy(CreationPolicy.NonShared)]
@@ -102,13 +103,14 @@ namespace Plugins.ViewModel
                 using (var reader = new CsvReader(new StringReader(CSV)))
                 {
                     reader.Read();
+                    reader.ReadHeader();
 
-                    foreach (string val in reader.FieldHeaders)
+                    foreach (string val in reader.Context.HeaderRecord)
                     {
                         GenericTable.Columns.Add(val);
                     }
 
-                    do
+                    while (reader.Read())
                     {
                         DataRow oDataRow = GenericTable.NewRow();
                         foreach (DataColumn c in GenericTable.Columns)
@@ -118,7 +120,6 @@ namespace Plugins.ViewModel
 
                         GenericTable.Rows.Add(oDataRow);
                     }
-                    while (reader.Read());
                 }
             }
             catch (Exception)

@@ -6,11 +6,9 @@ using System.ComponentModel.Composition;
 using System.ComponentModel.Composition.Hosting;
 using System.Linq;
 using System.Threading.Tasks;
-using Plugins.Interfaces;
 using Plugins.ViewModel;
 using Newtonsoft.Json;
 using Plugins.Views;
-using Plugins.Providers;
 using Microsoft.Xrm.Tooling.Connector;
 using System.ServiceModel;
 using Microsoft.Xrm.Sdk.Metadata;
@@ -18,6 +16,7 @@ using System.IO;
 using Microsoft.Xrm.Sdk;
 using XMLReader;
 using Caliburn.Micro;
+using IPlugin = PluginContract.IPlugin;
 
 namespace Plugins
 {
@@ -91,6 +90,7 @@ namespace Plugins
                     {
                         ViewModel.Path = path;
                     }
+                    ViewModel.CRMAttributeConfigLines.Clear(); //The saved lines replace those that setting Path made from the file's header
 
                     foreach (var item in d.CRMAttributeConfigLines)
                     {
@@ -100,7 +100,7 @@ namespace Plugins
                         {
                             var configuration1 = item.Configuration as string;
                             var attribute = ViewModel.SelectedEntityMetaData.Attributes.SingleOrDefault(a => a.LogicalName == attributeName);
-                            var dataProvider = ViewModel.DataProviders.Where(s => s.GetType() == Type.GetType(item.DataProvider as string)).FirstOrDefault();
+                            var dataProvider = ViewModel.DataProviders.Where(s => s.GetType() == Type.GetType(item.DataProvider as string ?? string.Empty)).FirstOrDefault(); //A line without provider was saved with DataProvider null
 
                             BindableCollection<IDataProvider> dataProviderBindableCollection = new BindableCollection<IDataProvider>();
                             foreach (var d1 in ViewModel.LazyDataProviders.Where(w => w.Metadata.CrmTypeCodes.Contains(attribute.AttributeType.Value))
@@ -174,7 +174,7 @@ namespace Plugins
                             if (randomlyChosenRow == null)
                             {
 
-                                var XmlDataWithoutHeader = ViewModel.XmlData.Skip(1); //Remove Excel Header
+                                var XmlDataWithoutHeader = ViewModel.XmlData; //XmlParser already left out the Excel Header
                                 randomlyChosenRow = XmlDataWithoutHeader.ElementAt(random.Next(XmlDataWithoutHeader.Count())); //To not make each field random we use the same random row for every CRM attribute config line
                             }
                                     XMLReader.Data.CellRow crmItemFromXml = randomlyChosenRow.CellRows.Where(w => w.Name == line.SelectedAttribute

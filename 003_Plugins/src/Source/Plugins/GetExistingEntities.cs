@@ -15,6 +15,7 @@ using Newtonsoft.Json;
 using Microsoft.Xrm.Sdk;
 using Microsoft.Xrm.Sdk.Metadata;
 using Model;
+using IPlugin = PluginContract.IPlugin;
 
 namespace Plugins
 {

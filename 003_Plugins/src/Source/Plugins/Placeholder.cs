@@ -4,15 +4,14 @@ using System;
 using System.ComponentModel.Composition;
 using System.ComponentModel.Composition.Hosting;
 using System.Threading.Tasks;
-using Plugins.Interfaces;
 using Plugins.ViewModel;
 using Newtonsoft.Json;
 using Plugins.Views;
-using Plugins.Providers;
 using Microsoft.Xrm.Tooling.Connector;
 using System.ServiceModel;
 using Microsoft.Xrm.Sdk.Metadata;
 using Microsoft.Xrm.Sdk;
+using IPlugin = PluginContract.IPlugin;
 
 namespace Plugins
 {

@@ -1,7 +1,6 @@
 using Caliburn.Micro;
 using Microsoft.Xrm.Sdk;
 using Microsoft.Xrm.Sdk.Metadata;
-using Plugins.Plugin;
 using PluginContract;
 using Services.Interfaces;
 using System;
@@ -13,6 +12,7 @@ using System.Linq;
 using System.Reflection;
 using System.Windows.Forms;
 using XMLReader;
+using IPlugin = PluginContract.IPlugin;
 
 namespace Plugins.ViewModel
 {

@@ -2,7 +2,6 @@ using Caliburn.Micro;
 using Microsoft.Xrm.Sdk;
 using Microsoft.Xrm.Sdk.Client;
 using Microsoft.Xrm.Sdk.Query;
-using Plugins.Plugin;
 using PluginContract;
 using Services.Interfaces;
 using System.ComponentModel.Composition;
@@ -10,6 +9,7 @@ using System.ComponentModel.Composition.Hosting;
 using System.ComponentModel.Composition.Primitives;
 using System.ServiceModel;
 using System.ServiceModel.Description;
+using IPlugin = PluginContract.IPlugin;
 
 namespace Plugins.ViewModel
 {

@@ -1,0 +1,12 @@
+using System.Windows.Controls;
+
+namespace Plugins.Views
+{
+    public partial class GetExistingEntitiesView : UserControl
+    {
+        public GetExistingEntitiesView()
+        {
+            InitializeComponent();
+        }
+    }
+}

@@ -1,0 +1,9 @@
+namespace Model
+{
+    /// <summary>
+    /// Kind of party list an attribute belongs to (AttributeInformationen.PartListType).
+    /// </summary>
+    public enum PartListType
+    {
+    }
+}
