@@ -1,6 +1,7 @@
 // Replacement for Caliburn.Micro's IWindowManager / WindowManager: shows a view model's view as a dialog window.
 using System;
 using System.Windows;
+using System.Windows.Data;
 
 namespace Caliburn.Micro
 {
@@ -19,7 +20,8 @@ namespace Caliburn.Micro
             window.DataContext = rootModel;
 
             var screen = rootModel as Screen;
-            if (screen != null)
+            // as Caliburn does, a view that binds its own Title keeps it
+            if (screen != null && BindingOperations.GetBindingExpression(window, Window.TitleProperty) == null)
             {
                 window.Title = screen.DisplayName;
             }

@@ -512,6 +512,7 @@ namespace UI.ViewModels
                 var selectedNode = SelectedNode;
                 selectedNode.Parent.Remove(selectedNode.Node);
                 SelectedNode = selectedNode.Parent;
+                updateFlatList();
             }
             catch (Exception)
             {

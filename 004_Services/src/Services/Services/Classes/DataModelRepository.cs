@@ -19,7 +19,7 @@ namespace Services.Classes
     {
         private Uri ClientBaseAddress { set; get; }
 
-        public DataModelRepository() : this("https://demodata.example/")
+        public DataModelRepository() : this(System.Configuration.ConfigurationManager.AppSettings["DemoDataUrl"] ?? "https://demodata.example/")
         {
         }
 

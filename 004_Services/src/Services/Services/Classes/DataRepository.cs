@@ -14,6 +14,16 @@ namespace Services.Classes
     public class DataRepository : IDataRepository
     {
         List<Address> addresses = new List<Address>();
+        private Uri ClientBaseAddress { set; get; }
+
+        public DataRepository() : this(System.Configuration.ConfigurationManager.AppSettings["DemoDataUrl"] ?? "https://demodata.example/")
+        {
+        }
+
+        public DataRepository(string uri)
+        {
+            this.ClientBaseAddress = new Uri(uri);
+        }
 
         public async Task<IEnumerable<Address>> LoadAddressesAsync()
         {
@@ -22,7 +32,7 @@ namespace Services.Classes
             {
                 using (HttpClient client = new HttpClient())
                 {
-                    HttpResponseMessage response = await client.GetAsync("https://demodata.example/api/addresses").ConfigureAwait(false);
+                    HttpResponseMessage response = await client.GetAsync(new Uri(ClientBaseAddress, "api/addresses")).ConfigureAwait(false);
 
                     String responseData = await response.Content.ReadAsStringAsync().ConfigureAwait(false);
                     List<Address> m = JsonConvert.DeserializeObject<List<Address>>(responseData);

@@ -1,0 +1,6 @@
+namespace UI.Abstract
+{
+    public interface IShell
+    {
+    }
+}
