@@ -1,6 +1,10 @@
+using System.Collections.Generic;
 using System.ComponentModel;
+using System.Dynamic;
 using System.Linq;
 using Model;
+using Newtonsoft.Json;
+using Newtonsoft.Json.Converters;
 using Xunit;
 
 namespace CRMDemoMonkey.Tests
@@ -58,6 +62,38 @@ namespace CRMDemoMonkey.Tests
             Assert.Equal(expected, string.Join(",", list.Select(n => n.Node)));
             Assert.True(reset && grid.IsSorted);
             Assert.Equal(direction, grid.SortDirection);
+        }
+        public class Step
+        {
+            public string Title { get; set; }
+        }
+
+        [Fact]
+        public void Tree_SavedWithSaveModelsSettings_ReadsBackAsLoadModelReadsIt()
+        {
+            var root = new TreeNode<Step>(new Step { Title = "Start" });
+            root.Add(new Step { Title = "Account" }).Add(new Step { Title = "Contact" });
+            root.Add(new Step { Title = "Lead" });
+
+            // ShellViewModel.SaveModel's settings, then LoadModel's ExpandoObject reading of Children and Node.Title
+            var json = JsonConvert.SerializeObject(root, Formatting.Indented, new JsonSerializerSettings
+            {
+                PreserveReferencesHandling = PreserveReferencesHandling.Objects,
+                ReferenceLoopHandling = ReferenceLoopHandling.Serialize,
+                TypeNameHandling = TypeNameHandling.Objects
+            });
+            dynamic dynJson = JsonConvert.DeserializeObject<ExpandoObject>(json, new ExpandoObjectConverter());
+
+            var titles = new List<string>();
+            foreach (dynamic item in dynJson.Children)
+            {
+                titles.Add(item.Node.Title as string);
+                foreach (dynamic child in item.Children)
+                {
+                    titles.Add(child.Node.Title as string);
+                }
+            }
+            Assert.Equal("Account,Contact,Lead", string.Join(",", titles));
         }
     }
 }
