@@ -13,7 +13,6 @@ var app = builder.Build();
 
 var users = new ConcurrentDictionary<string, string>();
 var models = new ConcurrentDictionary<int, DataModel>();
-var actions = new ConcurrentQueue<(string User, string Action)>();
 var lastId = 0;
 var addresses = JsonSerializer.Deserialize<JsonElement>(File.ReadAllText(Path.Combine(AppContext.BaseDirectory, "addresses.json")),
     new JsonSerializerOptions { ReadCommentHandling = JsonCommentHandling.Skip });
@@ -61,13 +60,8 @@ app.MapPut("api/demodata/{id}", (HttpRequest request, int id, DataModel update) 
 app.MapDelete("api/demodata/{id}", (HttpRequest request, int id) => Own(request, id, m => new ApiResult { Result = models.TryRemove(id, out _) }));
 app.MapPost("api/share/{id}", (HttpRequest request, int id) => Own(request, id, m => new ApiResult { Result = m.IsShared = true }));
 app.MapPost("api/unshare/{id}", (HttpRequest request, int id) => Own(request, id, m => new ApiResult { Result = m.IsShared = false }));
-app.MapPost("api/action", (HttpRequest request, [FromBody] string action) =>
-{
-    var user = User(request);
-    if (user == null) return Results.Unauthorized();
-    actions.Enqueue((user, action));
-    return Results.Ok(new ApiResult { Result = true });
-});
+app.MapPost("api/action", (HttpRequest request, [FromBody] string action) => User(request) != null
+    ? Results.Ok(new ApiResult { Result = true }) : Results.Unauthorized());
 app.MapGet("api/addresses", () => addresses);
 
 app.Run();
