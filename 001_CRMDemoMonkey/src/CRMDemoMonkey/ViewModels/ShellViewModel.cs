@@ -96,7 +96,7 @@ namespace UI.ViewModels
                 NotifyOfPropertyChange(() => ProgressMessage);
                 Application.Current.Dispatcher.BeginInvoke(new Action(() =>
                 {
-                    LogEntries.Insert(0, new LogEntry {Index = index++, DateTime = DateTime.Now, Message = UILogger.ProgressMessage});
+                    LogEntries.Insert(0, new LogEntry {Index = index++, DateTime = DateTime.Now, Message = value});
                 }), new object[] {});
             }
         }
@@ -451,13 +451,14 @@ namespace UI.ViewModels
             var plugin = node.Node.Plugin;
             UILogger.ProgressMessage = $"Currently running Action Item: {node.Node.Title}";
             var iterations = 0;
+            var parentReferenceData = execLog.ParentReferenceData;
             if (node.Parent == null)
             {
                 iterations = 1;
             }
             if (plugin != null && plugin.MinIterations >= 0 && plugin.MaxIterations > 0)
             {
-                iterations = random.Next(plugin.MinIterations, plugin.MaxIterations);
+                iterations = random.Next(plugin.MinIterations, plugin.MaxIterations + 1);
             }
             for (int iterationCount = 0; iterationCount < iterations; iterationCount++)
             {
@@ -465,6 +466,7 @@ namespace UI.ViewModels
                 ReferenceData refDataObject = new ReferenceData();                
                 if (plugin != null)
                 {
+                    execLog.ParentReferenceData = parentReferenceData;
                     result = plugin.Execute(execLog).Result;
                     foreach (ReferenceData item in result)
                     {
@@ -480,6 +482,7 @@ namespace UI.ViewModels
                 foreach (TreeNode<ActionStep> item in node.Children)
                 {
                     execLog.CurrentDepth++;
+                    execLog.ParentReferenceData = parentReferenceData;
                     if  (result.Count() == 0)
                     {
                         executeDataStructure(item, execLog);

@@ -21,7 +21,15 @@ namespace QuickStartXRMToolingWPFClient.LoginWindow
 
         private void OnConnect(object sender, RoutedEventArgs e)
         {
-            CrmConnectionMgr = new CrmConnectionManager { CrmSvc = new CrmServiceClient(ConnectionString.Text) };
+            try
+            {
+                CrmConnectionMgr = new CrmConnectionManager { CrmSvc = new CrmServiceClient(ConnectionString.Text) };
+            }
+            catch (Exception ex) // an empty or malformed connection string throws instead of giving a client that isn't ready
+            {
+                ErrorMessage.Text = ex.Message;
+                return;
+            }
             if (CrmConnectionMgr.CrmSvc.IsReady)
             {
                 ConnectionToCrmCompleted?.Invoke(this, EventArgs.Empty);
