@@ -68,7 +68,7 @@ namespace Plugins
                                                   {
                                                       Attribute = item.SelectedAttribute.LogicalName,
                                                       DataProvider = item.SelectedDataProvider?.GetType(),
-                                                      Configuration = item.Configuration
+                                                      Configuration = (item.SelectedDataProvider as IUIConfiguration)?.GetConfigData() ?? item.Configuration
                                                   }
                     };
                     return JsonConvert.SerializeObject(config);
@@ -133,6 +133,7 @@ namespace Plugins
                                 if (item.DataProvider != null)
                                 {
                                     var selectedDataProvider = dataprovider.Where(s => s.GetType() == (Type.GetType(item.DataProvider as string))).FirstOrDefault();
+                                    (selectedDataProvider as IUIConfiguration)?.InitConfigData(attributeConfiguration);
 
                                     this.ViewModel.CRMAttributeConfigLines.Add(new CRMAttributeConfigLine()
                                     {

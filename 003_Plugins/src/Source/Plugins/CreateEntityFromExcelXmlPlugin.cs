@@ -59,7 +59,7 @@ namespace Plugins
                                                 {
                                                     Attribute = item.SelectedAttribute.LogicalName,
                                                     DataProvider = item.SelectedDataProvider != null ? item.SelectedDataProvider.GetType() : null,
-                                                    Configuration = item.Configuration
+                                                    Configuration = (item.SelectedDataProvider as IUIConfiguration)?.GetConfigData() ?? item.Configuration
                                                 })
                     });
                 }
@@ -101,6 +101,7 @@ namespace Plugins
                             var configuration1 = item.Configuration as string;
                             var attribute = ViewModel.SelectedEntityMetaData.Attributes.SingleOrDefault(a => a.LogicalName == attributeName);
                             var dataProvider = ViewModel.DataProviders.Where(s => s.GetType() == Type.GetType(item.DataProvider as string ?? string.Empty)).FirstOrDefault(); //A line without provider was saved with DataProvider null
+                            (dataProvider as IUIConfiguration)?.InitConfigData(configuration1);
 
                             BindableCollection<IDataProvider> dataProviderBindableCollection = new BindableCollection<IDataProvider>();
                             foreach (var d1 in ViewModel.LazyDataProviders.Where(w => w.Metadata.CrmTypeCodes.Contains(attribute.AttributeType.Value))

@@ -10,6 +10,7 @@ using System.ComponentModel.Composition.Hosting;
 using System.IO;
 using System.Linq;
 using System.Reflection;
+using System.Threading.Tasks;
 using System.Windows.Forms;
 using XMLReader;
 using IPlugin = PluginContract.IPlugin;
@@ -167,7 +168,8 @@ namespace Plugins.ViewModel
 
             set
             {
-                this.selectedEntityMetaData = value;
+                // the entity list holds only the common entities with their attributes: load the chosen one's
+                this.selectedEntityMetaData = Task.Run(() => CrmRepository.GetCrmServicesEntityMetadataAsync(value.LogicalName)).Result.EntityMetadata;
                 NotifyOfPropertyChange(() => this.SelectedEntityMetaData);
                 NotifyOfPropertyChange(() => this.OrderedAttributeMetadata);
                 NotifyOfPropertyChange(() => this.CanAddConfigLine);
