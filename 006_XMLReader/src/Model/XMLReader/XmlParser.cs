@@ -31,8 +31,8 @@ namespace XMLReader
             foreach (var cell in query2)
             {
                 string headerName = cell.Element(d + "Data") == null ? string.Empty : cell.Element(d + "Data").Value;
-                if(headerName != string.Empty)
-                    cellHeaders.Add(headerName);
+                while (cellHeaders.Count < (int?)cell.Attribute(d + "Index") - 1) cellHeaders.Add(string.Empty); //Excel leaves out empty cells and gives the next one its column's ss:Index
+                cellHeaders.Add(headerName); //An unnamed column keeps its place, so the columns after it keep theirs
             }         
 
             List<Data> tableData = new List<Data>();
@@ -43,11 +43,15 @@ namespace XMLReader
 
                 foreach (var cell in row.Descendants(d + "Cell"))
                 {
+                    index = (int?)cell.Attribute(d + "Index") - 1 ?? index; //ss:Index counts from 1
                     string headerValue = cell.Element(d + "Data") == null ? string.Empty : cell.Element(d + "Data").Value;
-                    Data.CellRow cellRow = new Data.CellRow();
-                    cellRow.Name = cellHeaders[index];
-                    cellRow.Value = headerValue;
-                    data.CellRows.Add(cellRow);
+                    if (index < cellHeaders.Count && cellHeaders[index] != string.Empty) //A cell under an unnamed header or past the last one has no column
+                    {
+                        Data.CellRow cellRow = new Data.CellRow();
+                        cellRow.Name = cellHeaders[index];
+                        cellRow.Value = headerValue;
+                        data.CellRows.Add(cellRow);
+                    }
                     index++;
                 }
                 tableData.Add(data);
