@@ -66,6 +66,7 @@ namespace Plugins
                         EntityName = ViewModel.SelectedEntityMetaDataName.LogicalName,
                         UpdateEntity = ViewModel.UpdateEntity,
                         CRMAttributeConfigLines = ViewModel.CRMAttributeConfigLines
+                            .Where(item => item.SelectedAttribute != null && item.SelectedDataProvider != null) //A line without attribute or provider fills nothing: it isn't saved
                             .Select(item => new
                             {
                                 Attribute = item.SelectedAttribute.LogicalName,
@@ -184,7 +185,7 @@ namespace Plugins
                         string stringValue = "";
                         CrmFieldType crmType;
 
-                        switch (line.SelectedAttribute.LogicalName)
+                        switch (line.SelectedDataProvider.GetType().ToString() == "DataProvider.RandomName" ? line.SelectedAttribute.LogicalName : string.Empty) //The person's fields come from the random-name provider; any other provider fills its attribute itself
                         {
                             case "firstname":
                                 stringValue = Convert.ToString(allData.Firstname);

@@ -64,6 +64,7 @@ namespace Plugins
                         EntityName = this.ViewModel.SelectedEntityMetaDataName.LogicalName,
                         CSV = ViewModel.CSV,
                         CRMAttributeConfigLines = from item in ViewModel.CRMAttributeConfigLines
+                                                  where item.SelectedAttribute != null //A line without attribute fills nothing: it isn't saved
                                                   select new
                                                   {
                                                       Attribute = item.SelectedAttribute.LogicalName,
@@ -215,23 +216,23 @@ namespace Plugins
                                             break;
                                         case AttributeTypeCode.Integer:
                                             int value = 0;
-                                            int.TryParse(csvValue, out value);
-                                            values.Add(line.SelectedAttribute.LogicalName, new CrmDataTypeWrapper(value, CrmFieldType.CrmNumber));
+                                            if (int.TryParse(csvValue, out value)) //An empty or unreadable cell leaves the attribute unset
+                                                values.Add(line.SelectedAttribute.LogicalName, new CrmDataTypeWrapper(value, CrmFieldType.CrmNumber));
                                             break;
                                         case AttributeTypeCode.Decimal:
                                             decimal convertedDecimal = 0;
-                                            decimal.TryParse(csvValue, out convertedDecimal);
-                                            values.Add(line.SelectedAttribute.LogicalName, new CrmDataTypeWrapper(convertedDecimal, CrmFieldType.CrmDecimal));
+                                            if (decimal.TryParse(csvValue, out convertedDecimal))
+                                                values.Add(line.SelectedAttribute.LogicalName, new CrmDataTypeWrapper(convertedDecimal, CrmFieldType.CrmDecimal));
                                             break;
                                         case AttributeTypeCode.Money:
                                             decimal convertedCurrency = 0;
-                                            decimal.TryParse(csvValue, out convertedCurrency);
-                                            values.Add(line.SelectedAttribute.LogicalName, new CrmDataTypeWrapper(Convert.ToDecimal(convertedCurrency), CrmFieldType.CrmMoney));
+                                            if (decimal.TryParse(csvValue, out convertedCurrency))
+                                                values.Add(line.SelectedAttribute.LogicalName, new CrmDataTypeWrapper(Convert.ToDecimal(convertedCurrency), CrmFieldType.CrmMoney));
                                             break;
                                         case AttributeTypeCode.Boolean:
                                             bool convertedBoolean = false;
-                                            bool.TryParse(csvValue, out convertedBoolean);
-                                            values.Add(line.SelectedAttribute.LogicalName, new CrmDataTypeWrapper(Convert.ToBoolean(convertedBoolean), CrmFieldType.CrmBoolean));
+                                            if (bool.TryParse(csvValue, out convertedBoolean))
+                                                values.Add(line.SelectedAttribute.LogicalName, new CrmDataTypeWrapper(Convert.ToBoolean(convertedBoolean), CrmFieldType.CrmBoolean));
                                             break;
                                         case AttributeTypeCode.Picklist:
                                             try

@@ -118,15 +118,14 @@ namespace Plugins
                if (CrmRepository.CrmClient.IsReady)
                {
                    var qList = new Microsoft.Xrm.Sdk.Query.QueryExpression("product");
-                   qList.TopCount = 50;
                    qList.ColumnSet.AddColumns("productid", "parentproductid", "name", "hierarchypath", "productstructure");
                    qList.Criteria.AddCondition("productstructure", Microsoft.Xrm.Sdk.Query.ConditionOperator.Equal, 2);
 
                    var lst = CrmRepository.CrmClient.RetrieveMultiple(qList);
 
-                   foreach (var itemF in this.ViewModel.Families.Replace(Environment.NewLine, ",").Split(','))
+                   foreach (var itemF in this.ViewModel.Families.Replace(Environment.NewLine, ",").Split(new[] { ',' }, StringSplitOptions.RemoveEmptyEntries))
                    {
-                       var temp = itemF.Split('/');
+                       var temp = itemF.Split(new[] { '/' }, StringSplitOptions.RemoveEmptyEntries);
 
                        Guid parentFamilyId = Guid.Empty;
 
@@ -155,10 +154,12 @@ namespace Plugins
                                        lst.Entities.Add(newEntity);
                                        break;
                                    }
-                                   catch (Exception)
+                                   catch (Exception ex)
                                    {
+                                       if (i == 9) UILogger.ProgressMessage = $"Exception: {ex.Message}"; //the last try failed too
                                    }
                                }
+                               if (newEntity.Id == Guid.Empty) break; //the family wasn't created: its sub-families would go under the wrong parent
                            }
                            else
                            {

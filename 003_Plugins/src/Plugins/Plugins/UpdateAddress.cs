@@ -184,13 +184,14 @@ namespace Plugins
                                 refData.Columns = columns;
                                 foreach (var item in refData.Columns)
                                 {
-                                    execLog.ParentReferenceData.Columns.Add(item.Key, item.Value);
+                                    execLog.ParentReferenceData.Columns[item.Key] = item.Value; //the parent's record may hold the address already
                                 }
                             }
+                            else UILogger.ProgressMessage = $"Error: {CrmRepository.CrmClient.LastCrmError}";
                         }
-                        catch (Exception) { }
+                        catch (Exception ex) { UILogger.ProgressMessage = $"Exception: {ex.Message}"; }
                     }
-                    catch (Exception) { }
+                    catch (Exception ex) { UILogger.ProgressMessage = $"Exception: {ex.Message}"; }
                 }
 
                 return new ReferenceData[] { refData };

@@ -88,7 +88,9 @@ namespace Plugins.ViewModel
                 try
                 {
                     // the entity list holds some entities without their attributes: load them
-                    this.selectedEntityMetaDataName = (CrmRepository.GetCrmServicesEntityMetadataAsync(logicalName).Result).EntityMetadata;
+                    var entityMetadata = (CrmRepository.GetCrmServicesEntityMetadataAsync(logicalName).Result).EntityMetadata;
+                    if (this.selectedEntityMetaDataName?.LogicalName == logicalName) //an entity chosen since keeps its own metadata
+                        this.selectedEntityMetaDataName = entityMetadata;
                 }
                 catch (Exception)
                 {

@@ -164,6 +164,7 @@ namespace Plugins.ViewModel
                         try
                         {
                             CRMAttributeConfigLine newDataConfig = new CRMAttributeConfigLine();
+                            newDataConfig.OnSelectedAttributeChange += NewLine_OnSelectedAttributeChange;
 
                             string dataName = o.ToString();
                             newDataConfig.Configuration = dataName;
@@ -238,7 +239,8 @@ namespace Plugins.ViewModel
                     // This is made a different way because the EntityMetadata is attached in some entities, and not others. No real logic to that
                     var logicalNameEntity = EntityMetaDataName.Where(e => e.LogicalName == logicalName).SingleOrDefault();
                     var data = (CrmRepository.GetCrmServicesEntityMetadataAsync(logicalName).Result).EntityMetadata;
-                    this.selectedEntityMetaDataName = (CrmRepository.GetCrmServicesEntityMetadataAsync(logicalName).Result).EntityMetadata;
+                    if (this.selectedEntityMetaDataName?.LogicalName == logicalName) //an entity chosen since keeps its own metadata
+                        this.selectedEntityMetaDataName = (CrmRepository.GetCrmServicesEntityMetadataAsync(logicalName).Result).EntityMetadata;
                 }
                 catch (Exception ex)
                 {

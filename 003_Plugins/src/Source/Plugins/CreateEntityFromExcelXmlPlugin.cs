@@ -4,6 +4,7 @@ using System;
 using System.Collections.Generic;
 using System.ComponentModel.Composition;
 using System.ComponentModel.Composition.Hosting;
+using System.Globalization;
 using System.Linq;
 using System.Threading.Tasks;
 using Plugins.ViewModel;
@@ -55,6 +56,7 @@ namespace Plugins
                         Path = ViewModel.Path,
                         EntityName = ViewModel.SelectedEntityMetaData.LogicalName,
                         CRMAttributeConfigLines = ViewModel.CRMAttributeConfigLines
+                                                .Where(item => item.SelectedAttribute != null) //A line without attribute fills nothing: it isn't saved
                                                 .Select(item => new
                                                 {
                                                     Attribute = item.SelectedAttribute.LogicalName,
@@ -179,25 +181,26 @@ namespace Plugins
                                 randomlyChosenRow = XmlDataWithoutHeader.ElementAt(random.Next(XmlDataWithoutHeader.Count())); //To not make each field random we use the same random row for every CRM attribute config line
                             }
                                     XMLReader.Data.CellRow crmItemFromXml = randomlyChosenRow.CellRows.Where(w => w.Name == line.SelectedAttribute
-                                                                            .DisplayName.LocalizedLabels.Where(v => v.LanguageCode == 1033).SingleOrDefault().Label).SingleOrDefault();
+                                                                            .DisplayName.LocalizedLabels.Where(v => v.LanguageCode == 1033).SingleOrDefault()?.Label).SingleOrDefault();
+                                    if (crmItemFromXml == null) continue; //The file has no column for this attribute: it stays unset
                                     switch (line.SelectedAttribute.AttributeType)
                                     {
                                         case AttributeTypeCode.Boolean:
                                             bool boolResult = false;
-                                            bool.TryParse(crmItemFromXml.Value, out boolResult);
-                                            columns.Add(line.SelectedAttribute.LogicalName, new CrmDataTypeWrapper(Convert.ToBoolean(boolResult), CrmFieldType.CrmBoolean));
+                                            if (bool.TryParse(crmItemFromXml.Value, out boolResult)) //An empty or unreadable cell leaves the attribute unset
+                                                columns.Add(line.SelectedAttribute.LogicalName, new CrmDataTypeWrapper(Convert.ToBoolean(boolResult), CrmFieldType.CrmBoolean));
                                             break;
 
                                         case AttributeTypeCode.Money:
-                                            Int32 decimalResult = 0;
-                                            Int32.TryParse(crmItemFromXml.Value, out decimalResult);
-                                            columns.Add(line.SelectedAttribute.LogicalName, new CrmDataTypeWrapper(Convert.ToDecimal(decimalResult), CrmFieldType.CrmMoney));
+                                            decimal decimalResult = 0;
+                                            if (decimal.TryParse(crmItemFromXml.Value, NumberStyles.Number, CultureInfo.InvariantCulture, out decimalResult)) //Excel writes numbers with a point
+                                                columns.Add(line.SelectedAttribute.LogicalName, new CrmDataTypeWrapper(Convert.ToDecimal(decimalResult), CrmFieldType.CrmMoney));
                                             break;
 
                                         case AttributeTypeCode.Integer:
                                             Int32 intResult = 0;
-                                            Int32.TryParse(crmItemFromXml.Value, out intResult);
-                                            columns.Add(line.SelectedAttribute.LogicalName, new CrmDataTypeWrapper(intResult, CrmFieldType.CrmNumber));
+                                            if (Int32.TryParse(crmItemFromXml.Value, out intResult))
+                                                columns.Add(line.SelectedAttribute.LogicalName, new CrmDataTypeWrapper(intResult, CrmFieldType.CrmNumber));
                                             break;
 
                                         case AttributeTypeCode.Picklist:

@@ -111,7 +111,7 @@ namespace Plugins
                     linkedEntities = document.Descendants("entity").Descendants("link-entity").Select(entity => new LinkedEntity
                     {
                         LogicalName = entity.Attribute("name").Value,
-                        Attributes = entity.Descendants("attribute").Select(s => s.Attributes("name").FirstOrDefault().Value).ToList()
+                        Attributes = entity.Elements("attribute").Select(s => s.Attributes("name").FirstOrDefault().Value).ToList()
                     }).ToList();
 
                     var linkedEntitiesMetadata = new List<EntityMetadata>();
@@ -149,7 +149,7 @@ namespace Plugins
                                                 break;
 
                                             case AttributeTypeCode.DateTime:
-                                                columns.Add(attribute, new CrmDataTypeWrapper(item[attribute].ToString(), CrmFieldType.CrmDateTime));
+                                                columns.Add(attribute, new CrmDataTypeWrapper(item[attribute], CrmFieldType.CrmDateTime)); //CrmDateTime takes the DateTime itself, not its text
                                                 break;
 
                                             case AttributeTypeCode.Decimal:
@@ -161,8 +161,11 @@ namespace Plugins
                                                 break;
 
                                             case AttributeTypeCode.Integer:
-                                            case AttributeTypeCode.BigInt:
                                                 columns.Add(attribute, new CrmDataTypeWrapper(int.Parse(item[attribute].ToString()), CrmFieldType.CrmNumber));
+                                                break;
+
+                                            case AttributeTypeCode.BigInt: //CrmNumber takes only an Int32
+                                                columns.Add(attribute, new CrmDataTypeWrapper(long.Parse(item[attribute].ToString()), CrmFieldType.Raw));
                                                 break;
 
                                             case AttributeTypeCode.Lookup:
@@ -235,7 +238,7 @@ namespace Plugins
                                                 try
                                                 {
                                                     var record = getRecord(linkAttribute, attributeInfo);
-                                                    if (!columns.ContainsKey(record.Key))
+                                                    if (record.Key != null && !columns.ContainsKey(record.Key)) //getRecord hands on no other types
                                                     {
                                                         columns.Add(record.Key, record.Value);
                                                     }
@@ -278,9 +281,16 @@ namespace Plugins
                     returnValue = new KeyValuePair<string, CrmDataTypeWrapper>($"{currentAttribute.EntityLogicalName}.{currentAttribute.AttributeLogicalName}", new CrmDataTypeWrapper(double.Parse(currentAttribute.Value.ToString()), CrmFieldType.CrmFloat));
                     break;
 
+                case AttributeTypeCode.DateTime:
+                    returnValue = new KeyValuePair<string, CrmDataTypeWrapper>($"{currentAttribute.EntityLogicalName}.{currentAttribute.AttributeLogicalName}", new CrmDataTypeWrapper(currentAttribute.Value, CrmFieldType.CrmDateTime));
+                    break;
+
                 case AttributeTypeCode.Integer:
-                case AttributeTypeCode.BigInt:
                     returnValue = new KeyValuePair<string, CrmDataTypeWrapper>($"{currentAttribute.EntityLogicalName}.{currentAttribute.AttributeLogicalName}", new CrmDataTypeWrapper(int.Parse(currentAttribute.Value.ToString()), CrmFieldType.CrmNumber));
+                    break;
+
+                case AttributeTypeCode.BigInt: //CrmNumber takes only an Int32
+                    returnValue = new KeyValuePair<string, CrmDataTypeWrapper>($"{currentAttribute.EntityLogicalName}.{currentAttribute.AttributeLogicalName}", new CrmDataTypeWrapper(long.Parse(currentAttribute.Value.ToString()), CrmFieldType.Raw));
                     break;
 
                 case AttributeTypeCode.Lookup:

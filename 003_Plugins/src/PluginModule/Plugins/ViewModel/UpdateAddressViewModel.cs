@@ -142,7 +142,8 @@ namespace Plugins.ViewModel
                     var entity = EntityMetaDataName.SingleOrDefault(e => e.LogicalName == logicalName);
                     var schema = CrmRepository.GetCrmServicesEntityMetadataAsync(logicalName).Result.EntityMetadata;
 
-                    selectedEntityMetaDataName = CrmRepository.GetCrmServicesEntityMetadataAsync(logicalName).Result.EntityMetadata;
+                    if (selectedEntityMetaDataName?.LogicalName == logicalName) //an entity chosen since keeps its own metadata
+                        selectedEntityMetaDataName = CrmRepository.GetCrmServicesEntityMetadataAsync(logicalName).Result.EntityMetadata;
 
                 }
                 catch (Exception)

@@ -89,6 +89,7 @@ namespace Plugins.ViewModel
                             try
                             {
                                 var line = new CRMAttributeConfigLine();
+                                line.OnSelectedAttributeChange += NewLine_OnSelectedAttributeChange;
 
                                 string dataName = cell.Name;
                                 if (dataName.StartsWith("(Do Not Modify) "))
