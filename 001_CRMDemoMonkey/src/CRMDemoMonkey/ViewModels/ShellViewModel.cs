@@ -252,8 +252,7 @@ namespace UI.ViewModels
                 {
                     if (d.DialogResult.Value)
                     {
-                        SaveModel();
-                        Task.Factory.StartNew(() => { Thread.Sleep(2000); }).Wait();
+                        await SaveModel(); //the program ends once the model is stored
                     }
                 }
             }
@@ -356,7 +355,7 @@ namespace UI.ViewModels
             }
         }
 
-        public async void SaveModel()
+        public async Task SaveModel()
         {
             IsInProgress = true;
             UILogger.ProgressMessage = "Saving data model!";
@@ -376,7 +375,7 @@ namespace UI.ViewModels
                             args.ErrorContext.Handled = true;
                         }
                     });
-                this.dataModelRepository.UpdateModel(currentDataModelViewModel.CurrentDataModel.Id, currentDataModelViewModel.CurrentDataModel.Name,
+                return this.dataModelRepository.UpdateModel(currentDataModelViewModel.CurrentDataModel.Id, currentDataModelViewModel.CurrentDataModel.Name,
                     currentDataModelViewModel.CurrentDataModel.DataUrl, result, startStepsViewModel.UserName, startStepsViewModel.Password);
             });
             task.ContinueWith(antecedent =>
@@ -384,7 +383,14 @@ namespace UI.ViewModels
                 UILogger.ProgressMessage = "";
                 IsInProgress = false;
             }, TaskScheduler.FromCurrentSynchronizationContext());
-            await task;
+            try
+            {
+                await task;
+            }
+            catch (Exception e)
+            {
+                UILogger.ProgressMessage = $"Error, save of data model: {e.Message}";
+            }
         }
 
         public string ButtonShowLogTitle
