@@ -240,7 +240,7 @@ namespace Plugins.ViewModel
                     var logicalNameEntity = EntityMetaDataName.Where(e => e.LogicalName == logicalName).SingleOrDefault();
                     var data = (CrmRepository.GetCrmServicesEntityMetadataAsync(logicalName).Result).EntityMetadata;
                     if (this.selectedEntityMetaDataName?.LogicalName == logicalName) //an entity chosen since keeps its own metadata
-                        this.selectedEntityMetaDataName = (CrmRepository.GetCrmServicesEntityMetadataAsync(logicalName).Result).EntityMetadata;
+                        this.selectedEntityMetaDataName = data;
                 }
                 catch (Exception ex)
                 {

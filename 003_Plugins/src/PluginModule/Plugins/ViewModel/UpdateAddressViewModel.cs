@@ -143,7 +143,7 @@ namespace Plugins.ViewModel
                     var schema = CrmRepository.GetCrmServicesEntityMetadataAsync(logicalName).Result.EntityMetadata;
 
                     if (selectedEntityMetaDataName?.LogicalName == logicalName) //an entity chosen since keeps its own metadata
-                        selectedEntityMetaDataName = CrmRepository.GetCrmServicesEntityMetadataAsync(logicalName).Result.EntityMetadata;
+                        selectedEntityMetaDataName = schema;
 
                 }
                 catch (Exception)
