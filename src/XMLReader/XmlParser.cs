@@ -10,28 +10,27 @@ namespace XMLReader
     {
         public static List<Data> GetDataFromExcelXML(string fileName)
         {
-            XNamespace d = "urn:schemas-microsoft-com:office:spreadsheet";
+            XNamespace ss = "urn:schemas-microsoft-com:office:spreadsheet";
             var xml = System.IO.File.ReadAllText(fileName);
             string cleanXml = Regex.Replace(xml, @"<Data\b[^>]+>([^<]*(?:(?!</Data)<[^<]*)*)</Data>",
               m => Regex.Replace(m.Value, "&(?!#?\\w+;)", "&amp;"));
             XDocument xDoc = XDocument.Parse(cleanXml);
 
-            IEnumerable<XElement> query1 = xDoc.Descendants(d + "Worksheet")
-                                       .Select(e => e)
+            IEnumerable<XElement> rows = xDoc.Descendants(ss + "Worksheet")
                                        .FirstOrDefault()
-                                       .Elements(d + "Table")
-                                       .Elements(d + "Row");
+                                       .Elements(ss + "Table")
+                                       .Elements(ss + "Row");
 
-            XElement rowHeader = query1.FirstOrDefault();
-            IEnumerable<XElement> rowDetails = query1.Skip(1);
+            XElement rowHeader = rows.FirstOrDefault();
+            IEnumerable<XElement> rowDetails = rows.Skip(1);
 
-            var query2 = rowHeader.Elements(d + "Cell").Select(d1 => d1);
+            var headerCells = rowHeader.Elements(ss + "Cell");
 
             List<string> cellHeaders = new List<string>();
-            foreach (var cell in query2)
+            foreach (var cell in headerCells)
             {
-                string headerName = cell.Element(d + "Data") == null ? string.Empty : cell.Element(d + "Data").Value;
-                while (cellHeaders.Count < (int?)cell.Attribute(d + "Index") - 1) cellHeaders.Add(string.Empty); //Excel leaves out empty cells and gives the next one its column's ss:Index
+                string headerName = cell.Element(ss + "Data") == null ? string.Empty : cell.Element(ss + "Data").Value;
+                while (cellHeaders.Count < (int?)cell.Attribute(ss + "Index") - 1) cellHeaders.Add(string.Empty); //Excel leaves out empty cells and gives the next one its column's ss:Index
                 cellHeaders.Add(headerName); //An unnamed column keeps its place, so the columns after it keep theirs
             }         
 
@@ -41,15 +40,15 @@ namespace XMLReader
                 var data = new Data();
                 int index = 0;
 
-                foreach (var cell in row.Descendants(d + "Cell"))
+                foreach (var cell in row.Descendants(ss + "Cell"))
                 {
-                    index = (int?)cell.Attribute(d + "Index") - 1 ?? index; //ss:Index counts from 1
-                    string headerValue = cell.Element(d + "Data") == null ? string.Empty : cell.Element(d + "Data").Value;
+                    index = (int?)cell.Attribute(ss + "Index") - 1 ?? index; //ss:Index counts from 1
+                    string cellValue = cell.Element(ss + "Data") == null ? string.Empty : cell.Element(ss + "Data").Value;
                     if (index < cellHeaders.Count && cellHeaders[index] != string.Empty) //A cell under an unnamed header or past the last one has no column
                     {
                         Data.CellRow cellRow = new Data.CellRow();
                         cellRow.Name = cellHeaders[index];
-                        cellRow.Value = headerValue;
+                        cellRow.Value = cellValue;
                         data.CellRows.Add(cellRow);
                     }
                     index++;

@@ -89,7 +89,7 @@ namespace Services.Classes
 
         public async Task<IEnumerable<DataModel>> LoadModelAsync(string username, string password)
         {
-            IEnumerable<DataModel> mm = new DataModel[0];
+            IEnumerable<DataModel> models = new DataModel[0];
             using (HttpClient client = getHttpClient(username, password))
             {
                 HttpResponseMessage response = await client.GetAsync("api/demodata");
@@ -97,11 +97,11 @@ namespace Services.Classes
                 {
                     try
                     {
-                        mm = await response.Content.ReadAsAsync<DataModel[]>();
+                        models = await response.Content.ReadAsAsync<DataModel[]>();
                     }
                     catch (Exception)
                     {
-                        mm = null;
+                        models = null;
                     }
                 }
                 else
@@ -109,12 +109,12 @@ namespace Services.Classes
                     throw new ApplicationException("Username does not exists or password is wrong");
                 }
             }
-            return mm;
+            return models;
         }
 
         public async Task<IEnumerable<SharedDataModel>> LoadSharedModel(string username, string password)
         {
-            IEnumerable<SharedDataModel> mm = new SharedDataModel[0];
+            IEnumerable<SharedDataModel> sharedModels = new SharedDataModel[0];
             using (HttpClient client = getHttpClient(username, password))
             {
                 HttpResponseMessage response = await client.GetAsync("api/shareddemodata");
@@ -122,11 +122,11 @@ namespace Services.Classes
                 {
                     try
                     {
-                        mm = await response.Content.ReadAsAsync<SharedDataModel[]>();
+                        sharedModels = await response.Content.ReadAsAsync<SharedDataModel[]>();
                     }
                     catch (Exception)
                     {
-                        mm = null;
+                        sharedModels = null;
                     }
                 }
                 else
@@ -134,52 +134,52 @@ namespace Services.Classes
                     throw new ApplicationException("Username does not exists or password is wrong");
                 }
             }
-            return mm;
+            return sharedModels;
         }
 
         public async Task<DataModel> CreateModel(string name, string content, string username, string password)
         {
-            DataModel m = new DataModel();
+            DataModel model = new DataModel();
             using (HttpClient client = getHttpClient(username, password))
             {
-                m.Name = name;
-                m.Content = content;
-                m.DataUrl = $"{username}-{name}-{Guid.NewGuid()}.json";
+                model.Name = name;
+                model.Content = content;
+                model.DataUrl = $"{username}-{name}-{Guid.NewGuid()}.json";
 
-                HttpResponseMessage response = await client.PostAsJsonAsync("api/demodata", m);
+                HttpResponseMessage response = await client.PostAsJsonAsync("api/demodata", model);
                 if (response.IsSuccessStatusCode)
                 {
-                    m = await response.Content.ReadAsAsync<DataModel>();
+                    model = await response.Content.ReadAsAsync<DataModel>();
                 }
                 else
                 {
                     throw new ApplicationException($"Could not create it, status code: {response.StatusCode.ToString()}");
                 }
             }
-            return m;
+            return model;
         }
 
         public async Task<DataModel> UpdateModel(int id, string name, string dataUrl, string content, string username, string password)
         {
-            DataModel m = new DataModel();
+            DataModel model = new DataModel();
             using (HttpClient client = getHttpClient(username, password))
             {
-                m.Id = id;
-                m.Name = name;
-                m.Content = content;
-                m.DataUrl = dataUrl;               
+                model.Id = id;
+                model.Name = name;
+                model.Content = content;
+                model.DataUrl = dataUrl;               
 
-                HttpResponseMessage response = await client.PutAsJsonAsync($"api/demodata/{id}", m);
+                HttpResponseMessage response = await client.PutAsJsonAsync($"api/demodata/{id}", model);
                 if (response.IsSuccessStatusCode)
                 {
-                    m = await response.Content.ReadAsAsync<DataModel>();
+                    model = await response.Content.ReadAsAsync<DataModel>();
                 }
                 else
                 {
                     throw new ApplicationException($"Could not update it, status code: {response.StatusCode.ToString()}");
                 }
             }
-            return m;
+            return model;
         }
 
         public async Task<bool> Remove(int id, string username, string password)
@@ -233,7 +233,7 @@ namespace Services.Classes
         {
             using (HttpClient client = getHttpClient(username, password))
             {
-                HttpResponseMessage response = await client.PostAsJsonAsync($"api/action", action);
+                HttpResponseMessage response = await client.PostAsJsonAsync("api/action", action);
                 if (response.IsSuccessStatusCode)
                 {
                     return (await response.Content.ReadAsAsync<ApiResult>()).Result;

@@ -35,9 +35,9 @@ namespace Services.Classes
                     HttpResponseMessage response = await client.GetAsync(new Uri(ClientBaseAddress, "api/addresses")).ConfigureAwait(false);
 
                     String responseData = await response.Content.ReadAsStringAsync().ConfigureAwait(false);
-                    List<Address> m = JsonConvert.DeserializeObject<List<Address>>(responseData);
+                    List<Address> loadedAddresses = JsonConvert.DeserializeObject<List<Address>>(responseData);
                     addresses = new List<Address>();
-                    addresses.AddRange(m);
+                    addresses.AddRange(loadedAddresses);
                    
                 }
                 
