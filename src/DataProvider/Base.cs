@@ -20,7 +20,7 @@ namespace DataProvider
 		{
 			get
 			{
-				return GetType().GetAttributeValue((DataProviderMetadataAttribute dna) => dna.Title);
+				return GetType().GetAttributeValue((DataProviderMetadataAttribute metadata) => metadata.Title);
 			}
 		}
 
@@ -28,7 +28,7 @@ namespace DataProvider
 		{
 			get
 			{
-				return GetType().GetAttributeValue((DataProviderMetadataAttribute dna) => dna.Description);
+				return GetType().GetAttributeValue((DataProviderMetadataAttribute metadata) => metadata.Description);
 			}
 		}
 	}

@@ -22,7 +22,7 @@ namespace DataProvider
 		public Dictionary<string, CrmDataTypeWrapper> GetDictionary(string configuration, Dictionary<string, CrmDataTypeWrapper> currentData)
 		{
 			var fieldName = string.Empty;
-			var num = 0;
+			var amount = 0;
 			var unit = string.Empty;
 			var dic = new Dictionary<string, CrmDataTypeWrapper>();
 
@@ -36,35 +36,35 @@ namespace DataProvider
 
 					var timeString = parts[random.Next(parts.Length)];
 					unit = timeString.Last().ToString();
-					num = int.Parse(timeString.Substring(0, timeString.Length - 1));
+					amount = int.Parse(timeString.Substring(0, timeString.Length - 1));
 
 					
 					if (currentData.ContainsKey(fieldName) && currentData[fieldName].Type == CrmFieldType.CrmDateTime)
 					{
-						var newValue = (currentData[fieldName].Value as DateTime?);
-						if (newValue.HasValue)
+						var previousDate = (currentData[fieldName].Value as DateTime?);
+						if (previousDate.HasValue)
 						{
 							var timeSpan = new TimeSpan();
 
 							switch (unit)
 							{
 								case "s":
-									timeSpan = new TimeSpan(0, 0, 0, num);
+									timeSpan = new TimeSpan(0, 0, 0, amount);
 									break;
 								case "m":
-									timeSpan = new TimeSpan(0, 0, num, 0);
+									timeSpan = new TimeSpan(0, 0, amount, 0);
 									break;
 								case "h":
-									timeSpan = new TimeSpan(0, num, 0, 0);
+									timeSpan = new TimeSpan(0, amount, 0, 0);
 									break;
 								case "d":
-									timeSpan = new TimeSpan(num, 0, 0, 0);
+									timeSpan = new TimeSpan(amount, 0, 0, 0);
 									break;
 								default:
 									break;
 							}
 
-							var newDate = newValue.Value.Add(timeSpan);
+							var newDate = previousDate.Value.Add(timeSpan);
 							
 							dic.Add(attributeName, new CrmDataTypeWrapper(newDate, CrmFieldType.CrmDateTime));
 						}

@@ -9,7 +9,6 @@ using Newtonsoft.Json;
 using PluginContract;
 using Services.Interfaces;
 
-using Settings = Newtonsoft.Json.JsonConvert;
 using Microsoft.Xrm.Sdk.Metadata;
 
 using Microsoft.Xrm.Tooling.Connector;
@@ -44,8 +43,6 @@ namespace DataProvider
 
 
 
-            var attributeNames = new List<string>();
-            var logicalRefName = string.Empty;
 
             if (refData != null)
             {

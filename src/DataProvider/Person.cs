@@ -1,6 +1,5 @@
 using System;
 using System.ComponentModel.Composition;
-using Object = System.Object;
 
 namespace DataProvider
 {

@@ -63,15 +63,15 @@ namespace DataProvider
 		{
 			if (!initialized && configuration != null && configuration != string.Empty)
 			{
-				var expandObjConvtr = new ExpandoObjectConverter();
-				dynamic obj = JsonConvert.DeserializeObject<ExpandoObject>(configuration, expandObjConvtr);
-				string sibFirst = obj.SibFirst as string;
+				var converter = new ExpandoObjectConverter();
+				dynamic configurationObj = JsonConvert.DeserializeObject<ExpandoObject>(configuration, converter);
+				string sibFirst = configurationObj.SibFirst as string;
 				ViewModel.SibFirst = sibFirst;
-				string sibSecond = obj.SibSecond as string;
+				string sibSecond = configurationObj.SibSecond as string;
 				ViewModel.SibSecond = sibSecond;
-				string sibThird = obj.SibThird as string;
+				string sibThird = configurationObj.SibThird as string;
 				ViewModel.SibThird = sibThird;
-				string sibLast = obj.SibLast as string;
+				string sibLast = configurationObj.SibLast as string;
 				ViewModel.SibLast = sibLast;
 				initialized = true;
 			}

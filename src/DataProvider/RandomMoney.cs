@@ -35,10 +35,10 @@ namespace DataProvider
 			
 			var randomInt = random.Next(min, max);
 			
-			var maxLength = (int)Math.Floor(Math.Log10(randomInt) + 1);
-			if (maxLength >= 3)
+			var numberOfDigits = (int)Math.Floor(Math.Log10(randomInt) + 1);
+			if (numberOfDigits >= 3)
 			{
-				randomInt = Round.Roundup(randomInt, maxLength - 2);
+				randomInt = Round.Roundup(randomInt, numberOfDigits - 2);
 			}
 
 			decimal randomDecimal = Convert.ToDecimal(randomInt);

@@ -6,7 +6,6 @@ using System.Text;
 using Microsoft.Xrm.Sdk;
 using DataProvider.Configuration;
 using Services.Interfaces;
-using PluginContract;
 using Newtonsoft.Json;
 using System.Linq;
 using Microsoft.Xrm.Tooling.Connector;
@@ -148,8 +147,8 @@ namespace DataProvider
                 var converter = new ExpandoObjectConverter();
                 dynamic configurationObj = JsonConvert.DeserializeObject<ExpandoObject>(configuration, converter);
 
-                string names = configurationObj.FemaleNames as string;
-                ViewModel.FemaleNames = names;
+                string femaleNames = configurationObj.FemaleNames as string;
+                ViewModel.FemaleNames = femaleNames;
 
                 string maleNames = configurationObj.MaleNames as string;
                 ViewModel.MaleNames = maleNames;

@@ -33,12 +33,12 @@ namespace DataProvider
 
         public Dictionary<string, Microsoft.Xrm.Tooling.Connector.CrmDataTypeWrapper> GetDictionary(string configuration, Dictionary<string, CrmDataTypeWrapper> currentData)
         {
-            var columnSet = new Dictionary<string, string>();
+            var searchParameters = new Dictionary<string, string>();
             var searchOperator = CrmServiceClient.LogicalSearchOperator.None;
             
-            Guid refType;
+            Guid ownerId;
 
-            var collection = CrmRepository.CrmClient.GetEntityDataBySearchParams("systemuser", columnSet, searchOperator, new List<string>() { "systemuserid", "fullname" }, default(Guid));
+            var collection = CrmRepository.CrmClient.GetEntityDataBySearchParams("systemuser", searchParameters, searchOperator, new List<string>() { "systemuserid", "fullname" }, default(Guid));
             var ownerList = new List<Guid>();
             if (collection != null)
             {
@@ -59,13 +59,13 @@ namespace DataProvider
                     }
                 }
             }
-            refType = ownerList[random.Next(ownerList.Count)];
+            ownerId = ownerList[random.Next(ownerList.Count)];
 
             return new Dictionary<string, CrmDataTypeWrapper>
                 {
                     {
                         attributeName,
-                        new CrmDataTypeWrapper(refType, CrmFieldType.Lookup, "systemuser")
+                        new CrmDataTypeWrapper(ownerId, CrmFieldType.Lookup, "systemuser")
                     }
                 };
         }

@@ -9,7 +9,6 @@ using Microsoft.Xrm.Sdk.Metadata;
 using Microsoft.Xrm.Tooling.Connector;
 using System.ComponentModel.Composition.Hosting;
 using Services.Interfaces;
-using Settings = Newtonsoft.Json.JsonConvert;
 
 namespace DataProvider
 {

@@ -24,10 +24,10 @@ namespace DataProvider.Configuration
 
 
 
-        private string[] split1;
-        private string[] split2;
-        private string[] split3;
-        private string[] split4;
+        private string[] firstSyllables;
+        private string[] secondSyllables;
+        private string[] thirdSyllables;
+        private string[] lastSyllables;
 
         [ImportingConstructor]
         public RandomAccountConfigurationViewModel()
@@ -105,19 +105,19 @@ namespace DataProvider.Configuration
 
             if (SibFirst != null)
             {
-                split1 = SibFirst.Replace(Environment.NewLine, ",").Replace(";", ",").Split(',');
+                firstSyllables = SibFirst.Replace(Environment.NewLine, ",").Replace(";", ",").Split(',');
             }
             if (SibSecond != null)
             {
-                split2 = SibSecond.Replace(Environment.NewLine, ",").Replace(";", ",").Split(',');
+                secondSyllables = SibSecond.Replace(Environment.NewLine, ",").Replace(";", ",").Split(',');
             }
             if (SibThird != null)
             {
-                split3 = SibThird.Replace(Environment.NewLine, ",").Replace(";", ",").Split(',');
+                thirdSyllables = SibThird.Replace(Environment.NewLine, ",").Replace(";", ",").Split(',');
             }
             if (SibLast != null)
             {
-                split4 = SibLast.Replace(Environment.NewLine, ",").Replace(";", ",").Split(',');
+                lastSyllables = SibLast.Replace(Environment.NewLine, ",").Replace(";", ",").Split(',');
             }
             Samples.Clear();
             Samples.AddRange(GetRandomAccounts(30));
@@ -147,24 +147,24 @@ namespace DataProvider.Configuration
 
 
 
-            if (split1 != null)
+            if (firstSyllables != null)
             {
-                part1 = split1[random.Next(split1.Length)];
+                part1 = firstSyllables[random.Next(firstSyllables.Length)];
             }
 
-            if (split2 != null)
+            if (secondSyllables != null)
             {
-                part2 = split2[random.Next(split2.Length)];
+                part2 = secondSyllables[random.Next(secondSyllables.Length)];
             }
 
-            if (split3 != null)
+            if (thirdSyllables != null)
             {
-                part3 = split3[random.Next(split3.Length)];
+                part3 = thirdSyllables[random.Next(thirdSyllables.Length)];
             }
 
-            if (split4 != null)
+            if (lastSyllables != null)
             {
-                part4 = split4[random.Next(split4.Length)];
+                part4 = lastSyllables[random.Next(lastSyllables.Length)];
             }
 
 

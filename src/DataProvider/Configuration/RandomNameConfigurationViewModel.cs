@@ -24,7 +24,7 @@ namespace DataProvider.Configuration
             Console.WriteLine(this.GetType().ToString());
         }
 
-        private void updateSamples()
+        private void splitNames()
         {
 
             if (FemaleNames != null)
@@ -50,7 +50,7 @@ namespace DataProvider.Configuration
             {
                 femaleNames = value;
                 NotifyOfPropertyChange(() => FemaleNames);
-                updateSamples();
+                splitNames();
             }
         }
 
@@ -61,7 +61,7 @@ namespace DataProvider.Configuration
             {
                 maleNames = value;
                 NotifyOfPropertyChange(() => MaleNames);
-                updateSamples();
+                splitNames();
             }
         }
 
@@ -72,7 +72,7 @@ namespace DataProvider.Configuration
             {
                 lastNames = value;
                 NotifyOfPropertyChange(() => LastNames);
-                updateSamples();
+                splitNames();
             }
         }
 
