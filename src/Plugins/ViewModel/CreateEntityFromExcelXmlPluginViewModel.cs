@@ -48,12 +48,12 @@ namespace Plugins.ViewModel
 
             this.CRMAttributeConfigLines = new BindableCollection<CRMAttributeConfigLine>();
 
-            var compositionContainer2 = new CompositionContainer(
+            var container = new CompositionContainer(
                 new AggregateCatalog(
                     new AssemblyCatalog(Assembly.GetExecutingAssembly()), 
                     new DirectoryCatalog(".")));
 
-            compositionContainer2.ComposeParts(this);
+            container.ComposeParts(this);
 
             this.PropertyChanged += CreateEntityFromExcelXmlPluginViewModel_PropertyChanged;
         }

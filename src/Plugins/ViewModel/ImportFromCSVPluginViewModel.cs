@@ -88,8 +88,7 @@ namespace Plugins.ViewModel
             {
                 using (var sr = new System.IO.StreamReader(Path, Encoding.UTF8))
                 {
-                    string v = sr.ReadToEnd();
-                    CSV = v;
+                    CSV = sr.ReadToEnd();
                 }
             }
             LoadData();
@@ -159,14 +158,14 @@ namespace Plugins.ViewModel
                         }
                     }
 
-                    foreach (var o in GenericTable.Columns)
+                    foreach (var column in GenericTable.Columns)
                     {
                         try
                         {
                             CRMAttributeConfigLine newDataConfig = new CRMAttributeConfigLine();
                             newDataConfig.OnSelectedAttributeChange += NewLine_OnSelectedAttributeChange;
 
-                            string dataName = o.ToString();
+                            string dataName = column.ToString();
                             newDataConfig.Configuration = dataName;
 
                             try
@@ -238,9 +237,9 @@ namespace Plugins.ViewModel
                 {
                     // This is made a different way because the EntityMetadata is attached in some entities, and not others. No real logic to that
                     var logicalNameEntity = EntityMetaDataName.Where(e => e.LogicalName == logicalName).SingleOrDefault();
-                    var data = (CrmRepository.GetCrmServicesEntityMetadataAsync(logicalName).Result).EntityMetadata;
+                    var entityMetadata = (CrmRepository.GetCrmServicesEntityMetadataAsync(logicalName).Result).EntityMetadata;
                     if (this.selectedEntityMetaDataName?.LogicalName == logicalName) //an entity chosen since keeps its own metadata
-                        this.selectedEntityMetaDataName = data;
+                        this.selectedEntityMetaDataName = entityMetadata;
                 }
                 catch (Exception ex)
                 {
@@ -374,10 +373,10 @@ namespace Plugins.ViewModel
             if (attribute != null)
             {
                 var dataProviders = new BindableCollection<IDataProvider>();
-                var a = this.LazyDataProviders.Where(w => w.Metadata.CrmTypeCodes.Contains(attribute.AttributeType.Value)).Select(s => s.Value);
-                foreach (var i in a)
+                var availableDataProviders = this.LazyDataProviders.Where(w => w.Metadata.CrmTypeCodes.Contains(attribute.AttributeType.Value)).Select(s => s.Value);
+                foreach (var dataProvider in availableDataProviders)
                 {
-                    dataProviders.Add(i);
+                    dataProviders.Add(dataProvider);
                 }
 
                 m.AvailableDataProvider = dataProviders;

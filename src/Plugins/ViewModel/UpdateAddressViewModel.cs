@@ -62,10 +62,10 @@ namespace Plugins.ViewModel
                 var countries = addresses.Select(a => a.Country).Distinct().OrderBy(o => o);
 
                 FilteredCountries = new BindableCollection<string>();
-                foreach (var cuntry in countries)
+                foreach (var country in countries)
                 {
-                    if (cuntry != string.Empty)
-                        FilteredCountries.Add(cuntry);
+                    if (country != string.Empty)
+                        FilteredCountries.Add(country);
                 }
             }
 
