@@ -21,7 +21,6 @@ using Newtonsoft.Json.Converters;
 using Newtonsoft.Json;
 using System.Windows;
 using AttributeTypeCode = Microsoft.Xrm.Sdk.Metadata.AttributeTypeCode;
-using AvailableAttributeTypeCodes = Microsoft.Xrm.Sdk.Metadata.AttributeTypeCode;
 
 namespace Plugins
 {
@@ -125,19 +124,19 @@ namespace Plugins
                                 .Select(s => s.Value))
                                 availableDataProvider.Add(lazyProvider);
 
-                            string config1 = itemConfiguration;
+                            string decodedConfiguration = itemConfiguration;
                             try
                             {
-                                config1 = Encoding.UTF8.GetString(Convert.FromBase64String(itemConfiguration));
+                                decodedConfiguration = Encoding.UTF8.GetString(Convert.FromBase64String(itemConfiguration));
                             }
                             catch (Exception) { }
-                            (provider as IUIConfiguration)?.InitConfigData(config1);
+                            (provider as IUIConfiguration)?.InitConfigData(decodedConfiguration);
 
                             ViewModel.CRMAttributeConfigLines.Add(new CRMAttributeConfigLine
                             {
                                 SelectedAttribute = attribute,
                                 SelectedDataProvider = provider,
-                                Configuration = config1,
+                                Configuration = decodedConfiguration,
                                 AvailableDataProvider = availableDataProvider
                             });
                         }
@@ -154,8 +153,8 @@ namespace Plugins
                 if (!CrmRepository.CrmClient.IsReady) return new ReferenceData[] {data};
 
                 Dictionary<string, CrmDataTypeWrapper> dataCollection = new Dictionary<string, CrmDataTypeWrapper>();
-                dynamic allData = null;
-                dynamic onlyData = null;
+                dynamic person = null;
+                dynamic account = null;
                 foreach (CRMAttributeConfigLine line in ViewModel.CRMAttributeConfigLines)
                 {
                     if (line.SelectedDataProvider == null) continue;
@@ -172,41 +171,39 @@ namespace Plugins
                         });
 
                         if (line.SelectedDataProvider.GetType().ToString() ==
-                            "DataProvider.RandomName" && allData == null)
+                            "DataProvider.RandomName" && person == null)
                         {
-                            allData = line.SelectedDataProvider.GetData(line.Configuration);
+                            person = line.SelectedDataProvider.GetData(line.Configuration);
                         }
                         else if (line.SelectedDataProvider.GetType().ToString() ==
-                                 "DataProvider.RandomAccount" && onlyData == null)
+                                 "DataProvider.RandomAccount" && account == null)
                         {
-                            onlyData = line.SelectedDataProvider.GetData(line.Configuration);
+                            account = line.SelectedDataProvider.GetData(line.Configuration);
                         }
 
                         string stringValue = "";
-                        CrmFieldType crmType;
 
                         switch (line.SelectedDataProvider.GetType().ToString() == "DataProvider.RandomName" ? line.SelectedAttribute.LogicalName : string.Empty) //The person's fields come from the random-name provider; any other provider fills its attribute itself
                         {
                             case "firstname":
-                                stringValue = Convert.ToString(allData.Firstname);
+                                stringValue = Convert.ToString(person.Firstname);
                                 dataCollection.Add(line.SelectedAttribute.LogicalName,
                                     new CrmDataTypeWrapper(stringValue, CrmFieldType.String));
                                 break;
                             case "emailaddress1":
-                                stringValue = Convert.ToString(allData.Email);
+                                stringValue = Convert.ToString(person.Email);
                                 dataCollection.Add(line.SelectedAttribute.LogicalName,
                                     new CrmDataTypeWrapper(stringValue, CrmFieldType.String));
                                 break;
                             case "lastname":
-                                stringValue = Convert.ToString(allData.Lastname);
+                                stringValue = Convert.ToString(person.Lastname);
                                 dataCollection.Add(line.SelectedAttribute.LogicalName,
                                     new CrmDataTypeWrapper(stringValue, CrmFieldType.String));
                                 break;
                             case "gendercode":
-                                int intValue = Convert.ToInt32(allData.Gender);
-                                crmType = CrmFieldType.Picklist;
+                                int intValue = Convert.ToInt32(person.Gender);
                                 dataCollection.Add(line.SelectedAttribute.LogicalName,
-                                    new CrmDataTypeWrapper(intValue, crmType));
+                                    new CrmDataTypeWrapper(intValue, CrmFieldType.Picklist));
                                 break;
                             default:
                                 try

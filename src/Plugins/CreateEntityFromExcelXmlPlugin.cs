@@ -79,44 +79,44 @@ namespace Plugins
 
             if (configuration != string.Empty)
             {
-                var c = new Newtonsoft.Json.Converters.ExpandoObjectConverter();
-                dynamic d = Newtonsoft.Json.JsonConvert.DeserializeObject<System.Dynamic.ExpandoObject>(configuration, c);
+                var converter = new Newtonsoft.Json.Converters.ExpandoObjectConverter();
+                dynamic config = Newtonsoft.Json.JsonConvert.DeserializeObject<System.Dynamic.ExpandoObject>(configuration, converter);
                 
-                var entityName = d.EntityName as string;
+                var entityName = config.EntityName as string;
                 if (entityName != string.Empty)
                 {
                     EntityMetadata selectedEntityMetadata = ViewModel.EntityMetaData.SingleOrDefault(e => e.LogicalName == entityName);
                     ViewModel.SelectedEntityMetaData = selectedEntityMetadata;
-                    var path = d.Path as string;
+                    var path = config.Path as string;
                     if (path != string.Empty)
                     {
                         ViewModel.Path = path;
                     }
                     ViewModel.CRMAttributeConfigLines.Clear(); //The saved lines replace those that setting Path made from the file's header
 
-                    foreach (var item in d.CRMAttributeConfigLines)
+                    foreach (var item in config.CRMAttributeConfigLines)
                     {
                         var attributeName = item.Attribute as string;
 
                         if (attributeName != string.Empty)
                         {
-                            var configuration1 = item.Configuration as string;
+                            var attributeConfiguration = item.Configuration as string;
                             var attribute = ViewModel.SelectedEntityMetaData.Attributes.SingleOrDefault(a => a.LogicalName == attributeName);
                             var dataProvider = ViewModel.DataProviders.Where(s => s.GetType() == Type.GetType(item.DataProvider as string ?? string.Empty)).FirstOrDefault(); //A line without provider was saved with DataProvider null
-                            (dataProvider as IUIConfiguration)?.InitConfigData(configuration1);
+                            (dataProvider as IUIConfiguration)?.InitConfigData(attributeConfiguration);
 
                             BindableCollection<IDataProvider> dataProviderBindableCollection = new BindableCollection<IDataProvider>();
-                            foreach (var d1 in ViewModel.LazyDataProviders.Where(w => w.Metadata.CrmTypeCodes.Contains(attribute.AttributeType.Value))
+                            foreach (var lazyProvider in ViewModel.LazyDataProviders.Where(w => w.Metadata.CrmTypeCodes.Contains(attribute.AttributeType.Value))
                                                                           .Select(s => s.Value))
                             {
-                                dataProviderBindableCollection.Add(d1);
+                                dataProviderBindableCollection.Add(lazyProvider);
                             }
 
                             ViewModel.CRMAttributeConfigLines.Add(new CRMAttributeConfigLine
                             {
                                 SelectedAttribute = attribute,
                                 SelectedDataProvider = dataProvider,
-                                Configuration = configuration1,
+                                Configuration = attributeConfiguration,
                                 AvailableDataProvider = dataProviderBindableCollection
 
                             });
@@ -188,13 +188,13 @@ namespace Plugins
                                         case AttributeTypeCode.Boolean:
                                             bool boolResult = false;
                                             if (bool.TryParse(crmItemFromXml.Value, out boolResult)) //An empty or unreadable cell leaves the attribute unset
-                                                columns.Add(line.SelectedAttribute.LogicalName, new CrmDataTypeWrapper(Convert.ToBoolean(boolResult), CrmFieldType.CrmBoolean));
+                                                columns.Add(line.SelectedAttribute.LogicalName, new CrmDataTypeWrapper(boolResult, CrmFieldType.CrmBoolean));
                                             break;
 
                                         case AttributeTypeCode.Money:
                                             decimal decimalResult = 0;
                                             if (decimal.TryParse(crmItemFromXml.Value, NumberStyles.Number, CultureInfo.InvariantCulture, out decimalResult)) //Excel writes numbers with a point
-                                                columns.Add(line.SelectedAttribute.LogicalName, new CrmDataTypeWrapper(Convert.ToDecimal(decimalResult), CrmFieldType.CrmMoney));
+                                                columns.Add(line.SelectedAttribute.LogicalName, new CrmDataTypeWrapper(decimalResult, CrmFieldType.CrmMoney));
                                             break;
 
                                         case AttributeTypeCode.Integer:
@@ -206,10 +206,10 @@ namespace Plugins
                                         case AttributeTypeCode.Picklist:
                                             try
                                             {
-                                                var eq = GetPicklistOptions(line.SelectedAttribute.EntityLogicalName, line.SelectedAttribute.LogicalName).Where(w => w.Label.LocalizedLabels.Where(v => v.LanguageCode == 1033).SingleOrDefault().Label == crmItemFromXml.Value).FirstOrDefault();
+                                                var selectedValue = GetPicklistOptions(line.SelectedAttribute.EntityLogicalName, line.SelectedAttribute.LogicalName).Where(w => w.Label.LocalizedLabels.Where(v => v.LanguageCode == 1033).SingleOrDefault().Label == crmItemFromXml.Value).FirstOrDefault();
 
-                                                if (eq != null)
-                                                    columns.Add(line.SelectedAttribute.LogicalName, new CrmDataTypeWrapper(eq.Value, CrmFieldType.Picklist));
+                                                if (selectedValue != null)
+                                                    columns.Add(line.SelectedAttribute.LogicalName, new CrmDataTypeWrapper(selectedValue.Value, CrmFieldType.Picklist));
                                             }
                                             catch (Exception) {  } //If something when wrong we do not want to add that item aswell as not to crash
                                             break;

@@ -124,7 +124,7 @@ namespace Plugins
                     }
                     #endregion
 
-                    foreach (var item in (IEnumerable<Dictionary<string, object>>)data?.Values ?? Enumerable.Empty<Dictionary<string, object>>())
+                    foreach (var item in data?.Values ?? Enumerable.Empty<Dictionary<string, object>>())
                     {
                         var currentRecord = new ReferenceData();
                         if (item.ContainsKey(crmEntityMetaDataItem.EntityMetadata.PrimaryIdAttribute))

@@ -96,7 +96,7 @@ namespace Plugins
                     EntityMetaDataItem entityMetadataItem = CrmRepository.GetCrmServicesEntityMetadataAsync(deserializedConfiguration.EntityName as string).Result;
                     this.ViewModel.EntityMetaDataName =
                         new BindableCollection<EntityMetadata>(CrmRepository.GetCrmServicesAllEntitiesAsync().Result
-                        .Select((EntityMetaDataItem s) => s.EntityMetadata).OrderBy(o => o.SchemaName));
+                        .Select(s => s.EntityMetadata).OrderBy(o => o.SchemaName));
 
                     this.ViewModel.SelectedEntityMetaDataName = entityMetadataItem.EntityMetadata;
 
@@ -119,13 +119,13 @@ namespace Plugins
                         {
                             var attributeConfiguration = item.Configuration as string;
                             var attribute = this.ViewModel.SelectedEntityMetaDataName.Attributes.SingleOrDefault(a => a.LogicalName == attributeName);
-                            var dataprovider = this.ViewModel.DataProviders;
+                            var dataProviders = this.ViewModel.DataProviders;
 
-                            var configuraredDataProviders = new BindableCollection<IDataProvider>();
+                            var availableDataProviders = new BindableCollection<IDataProvider>();
 
                             foreach (var s in this.ViewModel.LazyDataProviders.Where(w => w.Metadata.CrmTypeCodes.Contains(attribute.AttributeType.Value)).Select(s => s.Value))
                             {
-                                configuraredDataProviders.Add(s);
+                                availableDataProviders.Add(s);
                             }
                             //We need to init the lines, but only once
 
@@ -133,7 +133,7 @@ namespace Plugins
                             {
                                 if (item.DataProvider != null)
                                 {
-                                    var selectedDataProvider = dataprovider.Where(s => s.GetType() == (Type.GetType(item.DataProvider as string))).FirstOrDefault();
+                                    var selectedDataProvider = dataProviders.Where(s => s.GetType() == (Type.GetType(item.DataProvider as string))).FirstOrDefault();
                                     (selectedDataProvider as IUIConfiguration)?.InitConfigData(attributeConfiguration);
 
                                     this.ViewModel.CRMAttributeConfigLines.Add(new CRMAttributeConfigLine()
@@ -141,7 +141,7 @@ namespace Plugins
                                         SelectedAttribute = attribute,
                                         SelectedDataProvider = selectedDataProvider,
                                         Configuration = attributeConfiguration,
-                                        AvailableDataProvider = configuraredDataProviders
+                                        AvailableDataProvider = availableDataProviders
                                     });
                                 }
                                 else
@@ -150,7 +150,7 @@ namespace Plugins
                                     {
                                         SelectedAttribute = attribute,
                                         Configuration = attributeConfiguration,
-                                        AvailableDataProvider = configuraredDataProviders
+                                        AvailableDataProvider = availableDataProviders
                                     });
                             }
                             }
@@ -201,7 +201,7 @@ namespace Plugins
                             {
                                 try
                                 {
-                                    var csvValue = (string)row.Field<string>(line.SelectedAttribute.LogicalName);
+                                    var csvValue = row.Field<string>(line.SelectedAttribute.LogicalName);
 
                                     switch (line.SelectedAttribute.AttributeType.Value)
                                     {
@@ -227,12 +227,12 @@ namespace Plugins
                                         case AttributeTypeCode.Money:
                                             decimal convertedCurrency = 0;
                                             if (decimal.TryParse(csvValue, out convertedCurrency))
-                                                values.Add(line.SelectedAttribute.LogicalName, new CrmDataTypeWrapper(Convert.ToDecimal(convertedCurrency), CrmFieldType.CrmMoney));
+                                                values.Add(line.SelectedAttribute.LogicalName, new CrmDataTypeWrapper(convertedCurrency, CrmFieldType.CrmMoney));
                                             break;
                                         case AttributeTypeCode.Boolean:
                                             bool convertedBoolean = false;
                                             if (bool.TryParse(csvValue, out convertedBoolean))
-                                                values.Add(line.SelectedAttribute.LogicalName, new CrmDataTypeWrapper(Convert.ToBoolean(convertedBoolean), CrmFieldType.CrmBoolean));
+                                                values.Add(line.SelectedAttribute.LogicalName, new CrmDataTypeWrapper(convertedBoolean, CrmFieldType.CrmBoolean));
                                             break;
                                         case AttributeTypeCode.Picklist:
                                             try

@@ -58,8 +58,8 @@ namespace Plugins
 
             if (configuration != string.Empty)
             {
-                var c = new Newtonsoft.Json.Converters.ExpandoObjectConverter();
-                dynamic d = Newtonsoft.Json.JsonConvert.DeserializeObject<System.Dynamic.ExpandoObject>(configuration, c);
+                var converter = new Newtonsoft.Json.Converters.ExpandoObjectConverter();
+                dynamic config = Newtonsoft.Json.JsonConvert.DeserializeObject<System.Dynamic.ExpandoObject>(configuration, converter);
             }
         }
 

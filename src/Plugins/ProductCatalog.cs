@@ -53,8 +53,8 @@ namespace Plugins
             {
                 try
                 {
-                    var x = new { ViewModel.Units, ViewModel.Families, ViewModel.Products, ViewModel.Pricelists };
-                    var json = JsonConvert.SerializeObject(x);
+                    var config = new { ViewModel.Units, ViewModel.Families, ViewModel.Products, ViewModel.Pricelists };
+                    var json = JsonConvert.SerializeObject(config);
                     return json;
                 }
                 catch (Exception)
@@ -72,24 +72,24 @@ namespace Plugins
             if (configuration != String.Empty)
             {
                 var converter = new ExpandoObjectConverter();
-                dynamic tuple = JsonConvert.DeserializeObject<ExpandoObject>(configuration, converter);
+                dynamic config = JsonConvert.DeserializeObject<ExpandoObject>(configuration, converter);
 
-                string units = tuple.Units as string;
+                string units = config.Units as string;
                 if (units != String.Empty)
                 {
                     ViewModel.Units = units;
                 }
-                string families = tuple.Families as string;
+                string families = config.Families as string;
                 if (families != String.Empty)
                 {
                     ViewModel.Families = families;
                 }
-                string products = tuple.Products as string;
+                string products = config.Products as string;
                 if (products != String.Empty)
                 {
                     ViewModel.Products = products;
                 }
-                string pricelists = tuple.Pricelists as string;
+                string pricelists = config.Pricelists as string;
                 if (pricelists != String.Empty)
                 {
                     ViewModel.Pricelists = pricelists;

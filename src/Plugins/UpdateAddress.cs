@@ -85,9 +85,9 @@ namespace Plugins
                 var EntityName = result.EntityName as string;
                 if (EntityName != string.Empty)
                 {
-                    var ewr = CrmRepository.GetCrmServicesEntityMetadataAsync(EntityName).Result;
+                    var entityMetadataItem = CrmRepository.GetCrmServicesEntityMetadataAsync(EntityName).Result;
                     ViewModel.EntityMetaDataName = new Caliburn.Micro.BindableCollection<Microsoft.Xrm.Sdk.Metadata.EntityMetadata>(CrmRepository.GetCrmServicesAllEntitiesAsync().Result.Select(s => s.EntityMetadata).OrderBy(o => o.SchemaName));
-                    ViewModel.SelectedEntityMetaDataName = ewr.EntityMetadata;
+                    ViewModel.SelectedEntityMetaDataName = entityMetadataItem.EntityMetadata;
 
                     try
                     {
@@ -102,44 +102,44 @@ namespace Plugins
                     var Country = result.Country as string;
                     if(Country != string.Empty && Country != null)
                     {
-                        var CountryToDo = ViewModel.SelectedEntityMetaDataName.Attributes.SingleOrDefault(a => a.LogicalName == Country);
-                        ViewModel.SelectedAttributeCountry = CountryToDo;
+                        var countryAttribute = ViewModel.SelectedEntityMetaDataName.Attributes.SingleOrDefault(a => a.LogicalName == Country);
+                        ViewModel.SelectedAttributeCountry = countryAttribute;
                     }
                     var City = result.City as string;
                     if (City != string.Empty && City !=null)
                     {
-                        var CityToDo = ViewModel.SelectedEntityMetaDataName.Attributes.SingleOrDefault(a => a.LogicalName == City);
-                        ViewModel.SelectedAttributeCity = CityToDo;
+                        var cityAttribute = ViewModel.SelectedEntityMetaDataName.Attributes.SingleOrDefault(a => a.LogicalName == City);
+                        ViewModel.SelectedAttributeCity = cityAttribute;
                     }
                     var Postalcode = result.Postalcode as string;
                     if (Postalcode != string.Empty && Postalcode != null)
                     {
-                        var PostalcodeToDo = ViewModel.SelectedEntityMetaDataName.Attributes.SingleOrDefault(a => a.LogicalName == Postalcode);
-                        ViewModel.SelectedAttributePostalcode = PostalcodeToDo;
+                        var postalcodeAttribute = ViewModel.SelectedEntityMetaDataName.Attributes.SingleOrDefault(a => a.LogicalName == Postalcode);
+                        ViewModel.SelectedAttributePostalcode = postalcodeAttribute;
                     }
                     var Street = result.Street as string;
                     if (Street != string.Empty && Street != null)
                     {
-                        var StreetToDo = ViewModel.SelectedEntityMetaDataName.Attributes.SingleOrDefault(a => a.LogicalName == Street);
-                        ViewModel.SelectedAttributeStreet = StreetToDo;
+                        var streetAttribute = ViewModel.SelectedEntityMetaDataName.Attributes.SingleOrDefault(a => a.LogicalName == Street);
+                        ViewModel.SelectedAttributeStreet = streetAttribute;
                     }
                     var Latitude = result.Latitude as string;
                     if (Latitude != string.Empty && Latitude != null)
                     {
-                        var LatitudeToDo = ViewModel.SelectedEntityMetaDataName.Attributes.SingleOrDefault(a => a.LogicalName == Latitude);
-                        ViewModel.SelectedAttributeLat = LatitudeToDo;
+                        var latitudeAttribute = ViewModel.SelectedEntityMetaDataName.Attributes.SingleOrDefault(a => a.LogicalName == Latitude);
+                        ViewModel.SelectedAttributeLat = latitudeAttribute;
                     }
                     var Longitude = result.Longitude as string;
                     if (Longitude != string.Empty && Longitude != null)
                     {
-                        var LongitudeToDo = ViewModel.SelectedEntityMetaDataName.Attributes.SingleOrDefault(a => a.LogicalName == Longitude);
-                        ViewModel.SelectedAttributeLong = LongitudeToDo;
+                        var longitudeAttribute = ViewModel.SelectedEntityMetaDataName.Attributes.SingleOrDefault(a => a.LogicalName == Longitude);
+                        ViewModel.SelectedAttributeLong = longitudeAttribute;
                     }
                     var Phone = result.Phone as string;
                     if (Phone != string.Empty && Phone != null)
                     {
-                        var PhoneToDo = ViewModel.SelectedEntityMetaDataName.Attributes.SingleOrDefault(a => a.LogicalName == Phone);
-                        ViewModel.SelectedAttributePhone = PhoneToDo;
+                        var phoneAttribute = ViewModel.SelectedEntityMetaDataName.Attributes.SingleOrDefault(a => a.LogicalName == Phone);
+                        ViewModel.SelectedAttributePhone = phoneAttribute;
                     }
                 }
             }
