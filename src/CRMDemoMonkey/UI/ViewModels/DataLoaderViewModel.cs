@@ -167,7 +167,7 @@ namespace UI.ViewModels
         public async void RefreshDataModel()
         {
 
-            UILogger.ProgressMessage = String.Format("Loading your Data Model");
+            UILogger.ProgressMessage = "Loading your Data Model";
 
             this.DataModels.Clear();
             IsInProgress = true;
@@ -223,7 +223,7 @@ namespace UI.ViewModels
         {
 
 
-            this.UILogger.ProgressMessage = String.Format("Sharing Data Model");
+            this.UILogger.ProgressMessage = "Sharing Data Model";
             this.IsInProgress = true;
             await Task.Run(() =>
             {
@@ -246,7 +246,7 @@ namespace UI.ViewModels
         {
 
 
-            this.UILogger.ProgressMessage = String.Format("Unsharing Data Model");
+            this.UILogger.ProgressMessage = "Unsharing Data Model";
             this.IsInProgress = true;
             await Task.Run(() =>
             {

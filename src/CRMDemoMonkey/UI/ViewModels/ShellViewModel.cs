@@ -7,7 +7,6 @@ using System.ComponentModel.Composition.Hosting;
 using System.Dynamic;
 using System.Linq;
 using System.Runtime.Serialization.Formatters;
-using System.Threading;
 using System.Threading.Tasks;
 using System.Windows;
 using System.Windows.Controls;
@@ -97,7 +96,7 @@ namespace UI.ViewModels
                 Application.Current.Dispatcher.BeginInvoke(new Action(() =>
                 {
                     LogEntries.Insert(0, new LogEntry {Index = index++, DateTime = DateTime.Now, Message = value});
-                }), new object[] {});
+                }));
             }
         }
 
@@ -495,11 +494,11 @@ namespace UI.ViewModels
                     }
                     else
                     {
-                        foreach (ReferenceData item1 in result)
+                        foreach (ReferenceData record in result)
                         {
-                            if (item1.EntityId != System.Guid.Empty)
+                            if (record.EntityId != System.Guid.Empty)
                             {
-                                execLog.ParentReferenceData = item1;
+                                execLog.ParentReferenceData = record;
                                 executeDataStructure(item, execLog);
                             }                                
                         }
