@@ -17,14 +17,14 @@ namespace XMLReader
             XDocument xDoc = XDocument.Parse(cleanXml);
 
             IEnumerable<XElement> rows = xDoc.Descendants(ss + "Worksheet")
-                                       .FirstOrDefault()
+                                       .Take(1)
                                        .Elements(ss + "Table")
                                        .Elements(ss + "Row");
 
             XElement rowHeader = rows.FirstOrDefault();
             IEnumerable<XElement> rowDetails = rows.Skip(1);
 
-            var headerCells = rowHeader.Elements(ss + "Cell");
+            var headerCells = rowHeader?.Elements(ss + "Cell") ?? Enumerable.Empty<XElement>(); //A sheet without rows has no header
 
             List<string> cellHeaders = new List<string>();
             foreach (var cell in headerCells)
