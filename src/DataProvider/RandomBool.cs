@@ -14,6 +14,7 @@ namespace DataProvider
     [InheritedExport]
     public class RandomBool : Base, IDataProvider
     {
+        private Random random = new Random();
 
         Object IDataProvider.GetData(string configuration)
         {
@@ -27,7 +28,7 @@ namespace DataProvider
                 probability = 50;
 
             bool data = false;
-            if(new Random().Next(100) < probability)
+            if(random.Next(100) < probability)
             {
                 data = true;
             }

@@ -26,7 +26,7 @@ namespace DataProvider
 
 			if (configuration != null)
 			{
-				parts = configuration.Split(new string[] { ",", ";" }, StringSplitOptions.None);
+				parts = configuration.Split(new string[] { ",", ";" }, StringSplitOptions.RemoveEmptyEntries);
 				if (parts.Length != 0)
 				{
 					decimal randomDec = 0.00M;

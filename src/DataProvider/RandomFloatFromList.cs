@@ -26,7 +26,7 @@ namespace DataProvider
             string[] options = new string[] { };
             if (configuration != null)
             {
-                options = configuration.Split(new string[] { "," , ";"}, StringSplitOptions.None);
+                options = configuration.Split(new string[] { "," , ";"}, StringSplitOptions.RemoveEmptyEntries);
                 if (options.Length != 0)
                 {
                     Double val = 0;

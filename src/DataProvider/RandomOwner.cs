@@ -50,7 +50,7 @@ namespace DataProvider
                         {
                             if (!string.IsNullOrEmpty(configuration))
                             {
-                                if (configuration.Contains((string)value["fullname"]))
+                                if (configuration.Split(',').Select(name => name.Trim()).Contains((string)value["fullname"]))
                                     ownerList.Add((Guid)value["systemuserid"]);
                             }
                             else

@@ -13,10 +13,10 @@ namespace DataProvider
 
             int remainder = number % multi;
 
-            if (remainder < multi / 2)
+            if (System.Math.Abs(remainder) < multi / 2)
                 return number - remainder;
 
-            return number - remainder + multi;
+            return number - remainder + System.Math.Sign(remainder) * multi; //a negative number rounds away from zero too
 
         }
     }

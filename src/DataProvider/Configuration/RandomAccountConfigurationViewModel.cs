@@ -94,7 +94,8 @@ namespace DataProvider.Configuration
         {
             await Task.Run(() =>
             {
-                updateSamples();
+                lock (random) //one update at a time: they share the samples and the random generator
+                    updateSamples();
             });
         }
 
