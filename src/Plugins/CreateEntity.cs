@@ -111,6 +111,7 @@ namespace Plugins
                             var itemConfiguration = item.Configuration as string;
                             var attribute = ViewModel.SelectedEntityMetaDataName.Attributes
                                 .SingleOrDefault(a => a.LogicalName == attributeName);
+                            if (attribute == null) continue; //the entity no longer has that attribute
 
 
                             var provider = ViewModel.DataProviders.Where(s =>

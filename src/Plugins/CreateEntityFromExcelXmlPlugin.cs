@@ -102,6 +102,7 @@ namespace Plugins
                         {
                             var attributeConfiguration = item.Configuration as string;
                             var attribute = ViewModel.SelectedEntityMetaData.Attributes.SingleOrDefault(a => a.LogicalName == attributeName);
+                            if (attribute == null) continue; //the entity no longer has that attribute
                             var dataProvider = ViewModel.DataProviders.Where(s => s.GetType() == Type.GetType(item.DataProvider as string ?? string.Empty)).FirstOrDefault(); //A line without provider was saved with DataProvider null
                             (dataProvider as IUIConfiguration)?.InitConfigData(attributeConfiguration);
 
@@ -164,8 +165,9 @@ namespace Plugins
 
 
                         }
-                        catch (Exception)//Error from IDataProvider not in service!
+                        catch (Exception ex)//Error from IDataProvider not in service!
                         {
+                            UILogger.ProgressMessage = $"Exception: {ex.Message}";
                             continue; //Skip this specific provider
                         }
                     }

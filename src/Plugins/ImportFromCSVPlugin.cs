@@ -119,6 +119,7 @@ namespace Plugins
                         {
                             var attributeConfiguration = item.Configuration as string;
                             var attribute = this.ViewModel.SelectedEntityMetaDataName.Attributes.SingleOrDefault(a => a.LogicalName == attributeName);
+                            if (attribute == null) continue; //the entity no longer has that attribute
                             var dataProviders = this.ViewModel.DataProviders;
 
                             var availableDataProviders = new BindableCollection<IDataProvider>();

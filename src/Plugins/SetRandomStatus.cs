@@ -34,10 +34,11 @@ namespace Plugins
         private Random random = new Random();
 
         [ImportingConstructor]
-        public SetRandomStatus([Import(typeof(CompositionContainer))] CompositionContainer compositionContainer, [Import(typeof(ICrmRepository))] ICrmRepository crmRepository)
+        public SetRandomStatus([Import(typeof(CompositionContainer))] CompositionContainer compositionContainer, [Import(typeof(ICrmRepository))] ICrmRepository crmRepository, [Import(typeof(IUILogger))] IUILogger UILogger)
         {
             CompositionContainer = compositionContainer;
             CrmRepository = crmRepository;
+            this.UILogger = UILogger;
             MinIterations = 1;
             MaxIterations = 1;
         }
@@ -81,9 +82,10 @@ namespace Plugins
                         OptionMetadata randomStatus = statuscode.OptionSet.Options[random.Next(statuscode.OptionSet.Options.Count)];
                         var state = (randomStatus as StatusOptionMetadata).State.Value;
                         var status = randomStatus.Value.Value;
-                        CrmRepository.CrmClient.UpdateStateAndStatusForEntity(refData.EntityLogicalName, refData.EntityId, state, status, Guid.Empty);
+                        if (!CrmRepository.CrmClient.UpdateStateAndStatusForEntity(refData.EntityLogicalName, refData.EntityId, state, status, Guid.Empty))
+                            UILogger.ProgressMessage = $"Error: {CrmRepository.CrmClient.LastCrmError}";
                     }
-                    catch (Exception) { }
+                    catch (Exception ex) { UILogger.ProgressMessage = $"Exception: {ex.Message}"; }
                 }
                 return new ReferenceData[] { refData };
             }

@@ -27,10 +27,11 @@ namespace Plugins
         #region Constructor
         [ImportingConstructor]
         public UpdateAccountPicture(CompositionContainer compositionContainer,
-            ICrmRepository crmRepository)
+            ICrmRepository crmRepository, IUILogger UILogger)
         {
             CompositionContainer = compositionContainer;
             CrmRepository = crmRepository;
+            this.UILogger = UILogger;
             MinIterations = 1;
             MaxIterations = 1;
         }
@@ -76,7 +77,7 @@ namespace Plugins
                     {
                         // Get the path to a random .png or .jpg image
                         var Images = Directory.EnumerateFiles(ViewModel.Path, "*.*", SearchOption.AllDirectories)
-                                      .Where(s => s.EndsWith(".png") || s.EndsWith(".jpg"));
+                                      .Where(s => s.EndsWith(".png", StringComparison.OrdinalIgnoreCase) || s.EndsWith(".jpg", StringComparison.OrdinalIgnoreCase));
 
                         // Read image file
                         byte[] imageFileData = File.ReadAllBytes(Images.ToArray()[random.Next(Images.ToArray().Length)]);
@@ -100,13 +101,16 @@ namespace Plugins
                                 entity.EntityLogicalName = entityName;
                                 entity.Columns = columns;
                             }
+                            else UILogger.ProgressMessage = $"Error: {CrmRepository.CrmClient.LastCrmError}";
                         }
-                        catch (Exception)
+                        catch (Exception ex)
                         {
+                            UILogger.ProgressMessage = $"Exception: {ex.Message}";
                         }
                     }
-                    catch (Exception)
+                    catch (Exception ex)
                     {
+                        UILogger.ProgressMessage = $"Exception: {ex.Message}";
                     }
                 }
                 return new ReferenceData[] { entity };

@@ -35,10 +35,11 @@ namespace Plugins
         private Random random = new Random();
 
         [ImportingConstructor]
-        public UpdateAddress([Import(typeof(CompositionContainer))]CompositionContainer compositionContainer, [Import(typeof(ICrmRepository))] ICrmRepository crmRepository, [Import(typeof(IDataRepository))] IDataRepository dataRepository)
+        public UpdateAddress([Import(typeof(CompositionContainer))]CompositionContainer compositionContainer, [Import(typeof(ICrmRepository))] ICrmRepository crmRepository, [Import(typeof(IDataRepository))] IDataRepository dataRepository, [Import(typeof(IUILogger))] IUILogger UILogger)
         {
             CompositionContainer = compositionContainer;
             CrmRepository = crmRepository;
+            this.UILogger = UILogger;
             DataRepository = dataRepository;
             MinIterations = 1;
             MaxIterations = 1;

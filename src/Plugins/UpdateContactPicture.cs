@@ -27,10 +27,11 @@ namespace Plugins
         #region Constructor
         [ImportingConstructor]
         public UpdateContactPicture(CompositionContainer compositionContainer,
-            ICrmRepository crmRepository)
+            ICrmRepository crmRepository, IUILogger UILogger)
         {
             CompositionContainer = compositionContainer;
             CrmRepository = crmRepository;
+            this.UILogger = UILogger;
             MinIterations = 1;
             MaxIterations = 1;
         }
@@ -80,12 +81,12 @@ namespace Plugins
                         if (gendercode == "1")
                         {
                             var Images = Directory.EnumerateFiles(Path.Combine(ViewModel.Path, "Male"), "*.*", SearchOption.AllDirectories)
-                                          .Where(s => s.EndsWith(".png") || s.EndsWith(".jpg"));
+                                          .Where(s => s.EndsWith(".png", StringComparison.OrdinalIgnoreCase) || s.EndsWith(".jpg", StringComparison.OrdinalIgnoreCase));
                             image = Images.ToArray()[random.Next(Images.ToArray().Length)];
                         }else
                         {
                             var Images = Directory.EnumerateFiles(Path.Combine(ViewModel.Path, "Female"), "*.*", SearchOption.AllDirectories)
-                                                      .Where(s => s.EndsWith(".png") || s.EndsWith(".jpg"));
+                                                      .Where(s => s.EndsWith(".png", StringComparison.OrdinalIgnoreCase) || s.EndsWith(".jpg", StringComparison.OrdinalIgnoreCase));
                             image = Images.ToArray()[random.Next(Images.ToArray().Length)];
                         }
 
@@ -111,14 +112,17 @@ namespace Plugins
                                 entity.EntityLogicalName = entityName;
                                 entity.Columns = columns;
                             }
+                            else UILogger.ProgressMessage = $"Error: {CrmRepository.CrmClient.LastCrmError}";
                         }
-                        catch (Exception)
+                        catch (Exception ex)
                         {
+                            UILogger.ProgressMessage = $"Exception: {ex.Message}";
                         }
                     }
                 }
-                catch (Exception)
+                catch (Exception ex)
                 {
+                    UILogger.ProgressMessage = $"Exception: {ex.Message}";
                 }
                 return new ReferenceData[] { entity };
             });

@@ -108,6 +108,7 @@ namespace Plugins.ViewModel
                                 catch (Exception ex)
                                 {
                                     line.Configuration = ex.Message + " error for:  " + dataName;
+                                    this.CRMAttributeConfigLines.Add(line); //shows the error, the user picks the attribute
                                 }
                             }
                             catch (Exception)
@@ -170,7 +171,7 @@ namespace Plugins.ViewModel
             set
             {
                 // the entity list holds only the common entities with their attributes: load the chosen one's
-                this.selectedEntityMetaData = Task.Run(() => CrmRepository.GetCrmServicesEntityMetadataAsync(value.LogicalName)).Result.EntityMetadata;
+                this.selectedEntityMetaData = value == null ? null : Task.Run(() => CrmRepository.GetCrmServicesEntityMetadataAsync(value.LogicalName)).Result.EntityMetadata;
                 NotifyOfPropertyChange(() => this.SelectedEntityMetaData);
                 NotifyOfPropertyChange(() => this.OrderedAttributeMetadata);
                 NotifyOfPropertyChange(() => this.CanAddConfigLine);
@@ -195,7 +196,7 @@ namespace Plugins.ViewModel
         {
             get
             {
-                return new BindableCollection<AttributeMetadata>(SelectedEntityMetaData.Attributes.Where(w => w.AttributeType != AttributeTypeCode.Virtual).OrderBy(s => s.LogicalName));
+                return new BindableCollection<AttributeMetadata>((SelectedEntityMetaData?.Attributes ?? new AttributeMetadata[0]).Where(w => w.AttributeType != AttributeTypeCode.Virtual).OrderBy(s => s.LogicalName));
             }
         }
 
@@ -298,9 +299,8 @@ namespace Plugins.ViewModel
                 InitialDirectory = startingDirectory
             };
 
-            file.ShowDialog();
-
-            this.Path = file.FileName;
+            if (file.ShowDialog() == DialogResult.OK) //a cancelled dialog keeps the chosen file
+                this.Path = file.FileName;
         }
 
         public void NewLine_OnSelectedAttributeChange(CRMAttributeConfigLine m)

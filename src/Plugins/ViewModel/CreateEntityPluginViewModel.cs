@@ -77,7 +77,7 @@ namespace Plugins.ViewModel
             {
                 this.selectedEntityMetaDataName = value;
                 this.NotifyOfPropertyChange(() => SelectedEntityMetaDataName);
-                updateEntityMetaData(value.LogicalName);
+                if (value != null) updateEntityMetaData(value.LogicalName); //a cleared selection has no metadata to load
             }
         }
 
@@ -120,7 +120,7 @@ namespace Plugins.ViewModel
         {
             get
             {
-                return new BindableCollection<AttributeMetadata>(SelectedEntityMetaDataName.Attributes.Where(w => w.AttributeType != AttributeTypeCode.Virtual).OrderBy(s => s.LogicalName));
+                return new BindableCollection<AttributeMetadata>((SelectedEntityMetaDataName?.Attributes ?? new AttributeMetadata[0]).Where(w => w.AttributeType != AttributeTypeCode.Virtual).OrderBy(s => s.LogicalName));
             }
         }
 

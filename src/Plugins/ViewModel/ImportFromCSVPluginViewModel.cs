@@ -225,7 +225,7 @@ namespace Plugins.ViewModel
             {
                 this.selectedEntityMetaDataName = value;
                 this.NotifyOfPropertyChange(() => SelectedEntityMetaDataName);
-                updateEntityMetaData(value.LogicalName);
+                if (value != null) updateEntityMetaData(value.LogicalName); //a cleared selection has no metadata to load
             }
         }
 
@@ -255,7 +255,7 @@ namespace Plugins.ViewModel
         {
             get
             {
-                return new BindableCollection<AttributeMetadata>(SelectedEntityMetaDataName.Attributes.Where(w => w.AttributeType != Microsoft.Xrm.Sdk.Metadata.AttributeTypeCode.Virtual).OrderBy(s => s.LogicalName));
+                return new BindableCollection<AttributeMetadata>((SelectedEntityMetaDataName?.Attributes ?? new AttributeMetadata[0]).Where(w => w.AttributeType != Microsoft.Xrm.Sdk.Metadata.AttributeTypeCode.Virtual).OrderBy(s => s.LogicalName));
             }
         }
 
@@ -348,7 +348,7 @@ namespace Plugins.ViewModel
                 InitialDirectory = initDirPath,
             };
 
-            dialog.ShowDialog();
+            if (dialog.ShowDialog() != DialogResult.OK) return; //a cancelled dialog keeps the chosen file
             Path = dialog.FileName;
 
             if (System.IO.File.Exists(Path))

@@ -128,7 +128,7 @@ namespace Plugins.ViewModel
             {
                 selectedEntityMetaDataName = value;
                 NotifyOfPropertyChange(() => SelectedEntityMetaDataName);
-                updateEntityMetaData(value.LogicalName);
+                if (value != null) updateEntityMetaData(value.LogicalName); //a cleared selection has no metadata to load
             }
         }
 
