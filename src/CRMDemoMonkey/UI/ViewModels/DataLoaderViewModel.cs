@@ -200,14 +200,22 @@ namespace UI.ViewModels
                 return SelectedDataModel != null;
             }
         }
-        public void Remove()
+        public async void Remove()
         {
-            var task = Task.Run<bool>(() => dataModelRepository.Remove(SelectedDataModel.Id, startStepsViewModel.UserName, startStepsViewModel.Password));
+            var dataModel = SelectedDataModel; //the selection may change while the service removes it
+            var task = Task.Run<bool>(() => dataModelRepository.Remove(dataModel.Id, startStepsViewModel.UserName, startStepsViewModel.Password));
 
-            if (task.Result)
+            try
             {
-                DataModels.Remove(SelectedDataModel);
-                CurrentDataModel = null;
+                if (await task)
+                {
+                    DataModels.Remove(dataModel);
+                    CurrentDataModel = null;
+                }
+            }
+            catch (Exception e)
+            {
+                UILogger.ProgressMessage = $"Error, remove of data model: {e.Message}";
             }
 
         }

@@ -106,6 +106,7 @@ namespace UI.ViewModels
             set
             {
                 isInProgress = value;
+                buttonShowLogTitle = value ? "Hide Log" : "Show Log"; //the log shows while IsInProgress
                 NotifyOfPropertyChange(() => IsInProgress);
                 NotifyOfPropertyChange(() => ButtonShowLogTitle);
             }
@@ -374,6 +375,7 @@ namespace UI.ViewModels
                             args.ErrorContext.Handled = true;
                         }
                     });
+                errors.ForEach(error => UILogger.ProgressMessage = $"Error, save of data model: {error}"); //a member that fails is left out of the saved model
                 return this.dataModelRepository.UpdateModel(currentDataModelViewModel.CurrentDataModel.Id, currentDataModelViewModel.CurrentDataModel.Name,
                     currentDataModelViewModel.CurrentDataModel.DataUrl, result, startStepsViewModel.UserName, startStepsViewModel.Password);
             });
@@ -522,8 +524,9 @@ namespace UI.ViewModels
                 SelectedNode = selectedNode.Parent;
                 updateFlatList();
             }
-            catch (Exception)
+            catch (Exception e)
             {
+                UILogger.ProgressMessage = $"Error, remove of step: {e.Message}";
             }
         }
 

@@ -274,7 +274,7 @@ namespace UI.ViewModels
                         return false;
                     }
 
-                    if(Password != null && Password.Length < 6)
+                    if(Password == null || Password.Length < 6)
                     {
                         return false;
                     }
