@@ -406,15 +406,7 @@ namespace UI.ViewModels
 
         public void ShowLog()
         {
-            IsInProgress = !IsInProgress;
-            if (IsInProgress)
-            {
-                ButtonShowLogTitle = "Hide Log";
-            }
-            else
-            {
-                ButtonShowLogTitle = "Show Log";
-            }
+            IsInProgress = !IsInProgress; //its setter gives the button its title
         }
 
         public bool CanExecuteModel
